@@ -11,9 +11,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security;
 using WooCommerceNET;
-using Woocommerce_TelreVan;
 
-namespace Woocommerce_TelreVan
+namespace Woocommerce_Valvirel_Integration
 {   
     public partial class Form1 : System.Windows.Forms.Form
     {

@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Configuration;
 
-namespace Woocommerce_TelreVan
+namespace Woocommerce_Valvirel_Integration
 {
     public partial class Form1 : Form
     {

@@ -11,7 +11,7 @@ using WooCommerceNET.WooCommerce.v2;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Woocommerce_TelreVan
+namespace Woocommerce_Valvirel_Integration
 {
 	public partial class Form1 : Form
 	{

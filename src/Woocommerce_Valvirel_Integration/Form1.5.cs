@@ -19,7 +19,7 @@ namespace Woocommerce_Valvirel_Integration
         private async Task UpdateProductCategories(string URL, string CK, string CS)
         {
 
-            MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, oauth_secret: null, oauth_token: null, http_client: null);
+            MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
             WooCommerceNET.WooCommerce.v2.WCObject wc = new WCObject(rest);
 
             SqlConnection SqlConn = SqlConnect();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using WooCommerceNET.WooCommerce.v2;
 using WooCommerceNET.WooCommerce;
@@ -18,10 +19,10 @@ namespace Woocommerce_Valvirel_Integration
         /// <summary>
         /// Loads the shop's product list, then for each stock row pushes regular and sale price to
         /// WooCommerce (the product when WooItemType is 1, otherwise a variation) and records the
-        /// values in WOO_COMMERCE_LOG. The pr argument is not read; the product list is fetched
-        /// here instead.
+        /// values in WOO_COMMERCE_LOG. The shop is reached with the URL, key and secret given; the
+        /// product list is fetched here.
         /// </summary>
-        protected async void UpdateStockOnHold(List<Product> pr)
+        private async Task UpdateProductsPrices(string URL, string CK, string CS)
         {
             var restAPI = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
             var wc = new WCObject(restAPI);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using System.Configuration;
@@ -19,13 +20,14 @@ namespace Woocommerce_Valvirel_Integration
     {
       
             /// <summary>
-            /// Handles the sync button: clears the sync log, reads till rows from WOOStockUpdate
-            /// and pushes each one to the store as a product or a variation. Every row is logged
-            /// again and the last sync time is stamped at the end. The handler is async void, so
-            /// anything thrown outside the inner try blocks ends the run partway through, and the
-            /// last sync time is then left unchanged.
+            /// Run by the Update All Products button: clears the sync log, reads till rows from
+            /// WOOStockUpdate and pushes each one to the store at the URL, key and secret given, as
+            /// a product or a variation. Every row is logged again and the last sync time is
+            /// stamped at the end. Anything thrown outside the inner try blocks ends the run
+            /// partway through and reaches the caller, and the last sync time is then left
+            /// unchanged.
             /// </summary>
-            private async void buSync(object sender, EventArgs e)
+            private async Task UpdateAllProducts(string URL, string CK, string CS)
             {
                 MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
                 WCObject wc = new WCObject(rest);

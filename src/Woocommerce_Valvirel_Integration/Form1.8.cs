@@ -6,11 +6,9 @@ using System.Windows.Forms;
 using System.Data.SqlClient;
 using WooCommerceNET.WooCommerce.v2;
 using WooCommerceNET;
-using RestSharp;
 using System.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Valvirellib;
 
 
 

@@ -18,7 +18,7 @@ namespace Woocommerce_Valvirel_Integration
         /// in this order because the product list and progress bar maximums are needed before the
         /// row loop starts.
         /// </summary>
-        private async Task Method3(string URL, string CK, string CS)
+        private async Task UpdateProductsSOH(string URL, string CK, string CS)
         {
             MyRestAPI rest = new MyRestAPI(URL, CK, CS ,this.AuthorizedHeader, null, null, null);
             WCObject wc = new WCObject(rest);

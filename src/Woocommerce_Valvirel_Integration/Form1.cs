@@ -5,7 +5,6 @@ namespace Woocommerce_Valvirel_Integration
     using System.Data.SqlClient;
     using System.Net;
     using System.Windows.Forms;
-    using Woocommerce_Valvirel_Integration.Properties;
     using Newtonsoft.Json.Linq;
     using Newtonsoft.Json;
     using WooCommerceNET;
@@ -61,6 +60,7 @@ namespace Woocommerce_Valvirel_Integration
         private string wc_key = "";
         private string wc_secret = "";
         private string sql = "";
+        private string base64String = "";
 
         #endregion
 
