@@ -330,8 +330,7 @@ namespace Woocommerce_Valvirel_Integration
                             product.external_url = Convert.ToString(rdrproducts["ONLINE_SUPPLIER_VIDEO_URL"]);
 
                             // Pictures are written under the working directory's ValvirelWebImage
-                            // subfolder. Only the working directory itself is checked for
-                            // existence.
+                            // subfolder, which is created below when missing.
                             string path = Directory.GetCurrentDirectory();
 
                             // The query picks up pictures for the item itself and for any child
@@ -356,9 +355,9 @@ namespace Woocommerce_Valvirel_Integration
                                     // places the file.
                                     string sitepath = ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
 
-                                    bool folderExists = Directory.Exists(path);
+                                    bool folderExists = Directory.Exists(path + WebImageFolder);
                                     if (!folderExists)
-                                        Directory.CreateDirectory(path);
+                                        Directory.CreateDirectory(path + WebImageFolder);
 
                                     while (rdrimages.Read())
                                     {
@@ -370,8 +369,8 @@ namespace Woocommerce_Valvirel_Integration
                                             base64String = Convert.ToBase64String((byte[])rdrimages["PICTURE"]);
                                             Image productImage = Base64ToImage();
 
-                                            productImage.Save(path + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrimages["FileName"] + (string)rdrimages["EXT"]);
-                                            UploadImageToFtp(System.IO.Directory.GetCurrentDirectory() + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrimages["FileName"] + (string)rdrimages["EXT"]);
+                                            productImage.Save(path + WebImageFolder + (string)rdrimages["FileName"] + (string)rdrimages["EXT"]);
+                                            UploadImageToFtp(System.IO.Directory.GetCurrentDirectory() + WebImageFolder + (string)rdrimages["FileName"] + (string)rdrimages["EXT"]);
                                         }
                                         catch(Exception ex)
                                         {

@@ -192,7 +192,7 @@ namespace Woocommerce_Valvirel_Integration
         public string ImageToBase64()
         {
             string foo = Directory.GetCurrentDirectory(); //Add directory 
-            foo += Convert.ToString("\\ValvirelWebImage\\");
+            foo += WebImageFolder;
             using (Image image = Image.FromFile(foo))
             {
                 using (MemoryStream m = new MemoryStream())
@@ -233,7 +233,7 @@ namespace Woocommerce_Valvirel_Integration
 
             //Create a folder to save Web images
             string path = Directory.GetCurrentDirectory(); //Add directory 
-            path += Convert.ToString("\\ValvirelWebImage\\");
+            path += WebImageFolder;
             // The folder is created only when missing, so pictures saved earlier stay where they
             // are.
             bool exists = System.IO.Directory.Exists(path);

@@ -299,8 +299,7 @@ namespace Woocommerce_Valvirel_Integration
 
 
                                 // Pictures are saved under the working folder in a sub-folder
-                                // named ValvirelWebImage. Only the working folder itself is
-                                // checked and created below, not that sub-folder.
+                                // named ValvirelWebImage, which is created below when missing.
                                 string image_path = Directory.GetCurrentDirectory();
 
 
@@ -326,10 +325,10 @@ namespace Woocommerce_Valvirel_Integration
                                         // the ToString call then throws.
                                         string uploadpath = System.Configuration.ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
 
-                                        bool exists = System.IO.Directory.Exists(image_path);
+                                        bool exists = System.IO.Directory.Exists(image_path + WebImageFolder);
 
                                         if (!exists)
-                                            System.IO.Directory.CreateDirectory(image_path);
+                                            System.IO.Directory.CreateDirectory(image_path + WebImageFolder);
 
                                         if (rdrpic.HasRows)
                                         {
@@ -346,8 +345,8 @@ namespace Woocommerce_Valvirel_Integration
                                                         // and its image entry is still built below.
                                                         base64String = Convert.ToBase64String((byte[])rdrpic["PICTURE"]);
 
-                                                        Base64ToImage().Save(image_path + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
-                                                        UploadImageToFtp(Directory.GetCurrentDirectory() + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
+                                                        Base64ToImage().Save(image_path + WebImageFolder + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
+                                                        UploadImageToFtp(Directory.GetCurrentDirectory() + WebImageFolder + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
 
                                                     
 
@@ -625,10 +624,10 @@ namespace Woocommerce_Valvirel_Integration
                                     // this line throw.
                                     string uploadpath = System.Configuration.ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
 
-                                    bool exists = System.IO.Directory.Exists(image_path);
+                                    bool exists = System.IO.Directory.Exists(image_path + WebImageFolder);
 
                                     if (!exists)
-                                        System.IO.Directory.CreateDirectory(image_path);
+                                        System.IO.Directory.CreateDirectory(image_path + WebImageFolder);
 
                                     while (rdrpic.Read())
                                     {
@@ -640,8 +639,8 @@ namespace Woocommerce_Valvirel_Integration
                                                
                                                     base64String = Convert.ToBase64String((byte[])rdrpic["PICTURE"]);
 
-                                                    Base64ToImage().Save(image_path + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
-                                                    UploadImageToFtp(Directory.GetCurrentDirectory() + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
+                                                    Base64ToImage().Save(image_path + WebImageFolder + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
+                                                    UploadImageToFtp(Directory.GetCurrentDirectory() + WebImageFolder + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]);
 
                                                 
                                             

@@ -3,6 +3,7 @@ namespace Woocommerce_Valvirel_Integration
     using System;
     using System.ComponentModel;
     using System.Data.SqlClient;
+    using System.IO;
     using System.Net;
     using System.Windows.Forms;
     using Newtonsoft.Json.Linq;
@@ -61,6 +62,7 @@ namespace Woocommerce_Valvirel_Integration
         private string wc_secret = "";
         private string sql = "";
         private string base64String = "";
+        private static readonly string WebImageFolder = Path.DirectorySeparatorChar + "ValvirelWebImage" + Path.DirectorySeparatorChar;
 
         #endregion
 

@@ -92,24 +92,34 @@ namespace SqlServerStandIn
                 messages[session] = message = new MemoryStream();
             message.Write(payload, 8, payload.Length - 8);
             if ((payload[1] & 0x01) == 0)
+            {
+                // The client sends no further than the window it was given: widen it.
+                stream.Write(Smp(0x02, session, sent.TryGetValue(session, out var last) ? last : 0, new byte[0]));
                 return;
+            }
             messages.Remove(session);
             byte[] reply = Handle(payload[0], message.ToArray());
             foreach (byte[] packet in Packets(reply))
             {
                 uint next = sent.TryGetValue(session, out var s) ? s + 1 : 1;
                 sent[session] = next;
-                var smp = new byte[16 + packet.Length];
-                smp[0] = 0x53;
-                smp[1] = 0x08;
-                BitConverter.GetBytes(session).CopyTo(smp, 2);
-                BitConverter.GetBytes(smp.Length).CopyTo(smp, 4);
-                BitConverter.GetBytes(next).CopyTo(smp, 8);
-                BitConverter.GetBytes(received[session] + 4).CopyTo(smp, 12);
-                packet.CopyTo(smp, 16);
-                stream.Write(smp);
+                stream.Write(Smp(0x08, session, next, packet));
             }
             stream.Flush();
+        }
+
+        /// <summary>An SMP packet; its window lets the client send 4 more on the session.</summary>
+        private byte[] Smp(byte flags, ushort session, uint seq, byte[] packet)
+        {
+            var smp = new byte[16 + packet.Length];
+            smp[0] = 0x53;
+            smp[1] = flags;
+            BitConverter.GetBytes(session).CopyTo(smp, 2);
+            BitConverter.GetBytes(smp.Length).CopyTo(smp, 4);
+            BitConverter.GetBytes(seq).CopyTo(smp, 8);
+            BitConverter.GetBytes(received[session] + 4).CopyTo(smp, 12);
+            packet.CopyTo(smp, 16);
+            return smp;
         }
 
         private void SendPlain(byte[] reply)
