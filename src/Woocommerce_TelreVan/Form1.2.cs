@@ -192,7 +192,7 @@ namespace Woocommerce_Valvirel_Integration
 
                                 //Find existing attributes
 
-                                List<ProductAttribute> getAttributes = await wc.Attribute.GetAll(new Dictionary<string, string>() { { "page", page }, { "per_page", "50" } });
+                                List<ProductAttribute> getAttributes = await wc.Attribute.GetAll(new Dictionary<string, string>() { { "page", "1" }, { "per_page", "50" } });
 
                                 //Find attributes linked to product
 

@@ -230,7 +230,6 @@ namespace Woocommerce_Valvirel_Integration
                         label5.Text = "Progress: New Sales Order generated for " + Convert.ToInt32((string)rdr["ID"]);
                     }
                 }
-                Order ord = new Order();
                 // Self-join: b is the online sale and a is the invoice whose REFUND_INVOICE points
                 // at it. Only tenders 1 and 2 are kept, and invoices already in SHOPIFY_ORDERS_LOG
                 // are skipped, so each invoice is reported once.
@@ -242,8 +241,12 @@ namespace Woocommerce_Valvirel_Integration
                         while (rdr1.Read())
                         {
                             // LAST_MOD_TYPE holds the shop order id. It is looked up only among
-                            // the orders fetched above.
-                            int? orderid = new int?(getOrders.Find(c => c.id == Convert.ToInt32((string)rdr1["LAST_MOD_TYPE"])).id.Value);
+                            // the orders fetched above; an order no longer processing is passed
+                            // over.
+                            int? orderid = getOrders.Find(c => c.id == Convert.ToInt32((string)rdr1["LAST_MOD_TYPE"]))?.id;
+                            if (orderid == null)
+                                continue;
+                            Order ord = new Order();
                             if (Convert.ToInt32(rdr1["TENDERED"]) == 1)
                             {
                                 List<OrderNote> orderNoteList = new List<OrderNote>
@@ -255,8 +258,6 @@ namespace Woocommerce_Valvirel_Integration
                                         customer_note = new bool?(false)
                                     }
                                 };
-                                // ord is a single object reused for every row, so fields set for
-                                // one invoice stay on it for later ones.
                                 ord.customer_note = "Sales Order generated from Valvirel Backoffice : " + (string)rdr1["INVOICE_NO"];
                                 label5.Text = "Progress: Sales Order generated from Valvirel Backoffice : " + (string)rdr1["INVOICE_NO"];
                             }

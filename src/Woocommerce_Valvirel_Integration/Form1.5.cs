@@ -359,8 +359,12 @@ namespace Woocommerce_Valvirel_Integration
 
  
 
+        private bool cancelSync;
+
         private async void btnCancelSync_Click(object sender, EventArgs e)
         {
+            // A running Update All Products stops before its next row.
+            cancelSync = true;
         }
 
         private void cbSyncAll_CheckedChanged(object sender, EventArgs e)

@@ -32,6 +32,7 @@ namespace Woocommerce_Valvirel_Integration
                 MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
                 WCObject wc = new WCObject(rest);
                 pictureBox2.ImageLocation = "";
+                cancelSync = false;
                 
                 int page = 1;
 
@@ -93,9 +94,9 @@ namespace Woocommerce_Valvirel_Integration
                             newProductsList = await wc.Product.GetAll(new Dictionary<string, string> { { "page", page.ToString() }, { "per_page", "100" } });
                         }
 
-                        // page is reset to 1 here and never moves again. The attribute request
-                        // below therefore always asks only for page 1, so only the first 100
-                        // attributes can be matched.
+                        // page is reset to 1 here for the categories. The attribute request
+                        // below always asks only for page 1, so only the first 100 attributes
+                        // can be matched.
                         page = 1;
                         // Categories are loaded in full once, so each product_type can be matched
                         // to a store category id by exact name.
@@ -113,6 +114,8 @@ namespace Woocommerce_Valvirel_Integration
 
                         while (rdrproducts.Read())
                         {
+                            if (cancelSync)
+                                throw new OperationCanceledException("Sync cancelled before item " + (string)rdrproducts["sku"] + "...");
                             // WooItemType 1 rows become parent products sent as Product. Every
                             // other row is sent as a Variation of the product given in ParentID.
                             if ((int)rdrproducts["WooItemType"] == 1)
@@ -142,7 +145,7 @@ namespace Woocommerce_Valvirel_Integration
                                     prod.type = "variable";
 
 
-                                    var attributes = await wc.Attribute.GetAll(new Dictionary<string, string> { { "page", page.ToString() }, { "per_page", "100" } });
+                                    var attributes = await wc.Attribute.GetAll(new Dictionary<string, string> { { "page", "1" }, { "per_page", "100" } });
 
                                     // The first part of the union gives the sub-categories that
                                     // feed variations (UsedForVariations 1). The second part adds
