@@ -1,0 +1,10 @@
+#!/bin/bash
+# Gives one test a fresh start: the test database copied anew from the one test.sh loaded, the
+# shop stand-in started anew (empty), the FTP root and the saved pictures emptied.
+. "$(dirname "$0")/../stubs/standins.sh"
+PGPORT=${PGPORT:-5432}
+su postgres -c "psql -p $PGPORT -qc 'drop database if exists valvirel_test with (force)' -c 'create database valvirel_test template valvirel_template'"
+stop_started shop-8086
+while port_open 8086; do sleep 0.1; done
+start_shop 8086
+rm -rf "$RUN/ftp-2122/wp-content/uploads/"* "$ROOT/tests/Woocommerce_Valvirel_Integration.Tests/bin/Debug/net48/ValvirelWebImage"
