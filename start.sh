@@ -10,6 +10,6 @@ database_exists valvirel || load_database valvirel 8085
 start_sql 1433 valvirel
 start_shop 8085
 start_ftp 2121
-start_display
+start_display 77
 cd "$PROGRAM_DIR"
 MONO_IOMAP=all exec mono Woocommerce_Valvirel_Integration.exe "$@"

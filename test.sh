@@ -14,12 +14,12 @@ su postgres -c "psql -p $PGPORT -qc 'drop database if exists valvirel_test with 
 start_sql 14330 valvirel_test
 start_ftp 2122
 unset DISPLAY
-start_display
+start_display 78
 export PGPORT MONO_IOMAP=all
 cd "$ROOT/tests/Woocommerce_Valvirel_Integration.Tests/bin/Debug/net48"
 mono Woocommerce_Valvirel_Integration.Tests.exe 2>"$RUN/tests-stderr.log" | tee "$RUN/tests.log" | grep -v '^[0-9]* passed, [0-9]* failed$'
 rc=${PIPESTATUS[0]}
-stop_started sql-14330 shop-8086 ftp-2122 xvfb
+stop_started sql-14330 shop-8086 ftp-2122 xvfb-78
 [ "$pg_was_down" = 1 ] && pg_ctlcluster $(pg_lsclusters -h | head -1 | awk '{print $1" "$2}') stop
 tail -1 "$RUN/tests.log" | grep '^[0-9]* passed, [0-9]* failed$' || echo "0 passed, 1 failed"
 exit $rc

@@ -37,7 +37,7 @@ start_postgres() {
     pg_lsclusters -h | grep -q . || pg_createcluster "$version" main >/dev/null
     local cluster
     cluster=$(pg_lsclusters -h | head -1 | awk '{print $1" "$2}')
-    pg_ctlcluster $cluster start 2>/dev/null || true
+    pg_ctlcluster $cluster start >/dev/null 2>&1 || true
     PGPORT=$(pg_lsclusters -h | head -1 | awk '{print $3}')
     wait_port "$PGPORT"
     su postgres -c "psql -p $PGPORT -tAc \"select 1 from pg_roles where rolname = 'valvirel'\"" | grep -q 1 ||
@@ -83,10 +83,11 @@ start_ftp() {
     wait_port "$1"
 }
 
+# start_display N: Xvfb on display :N unless there is a display already.
 start_display() {
     [ -n "$DISPLAY" ] && return 0
-    export DISPLAY=:77
-    [ -e /tmp/.X11-unix/X77 ] || { nohup Xvfb :77 -screen 0 1280x800x24 >"$RUN/xvfb.log" 2>&1 & echo $! > "$RUN/xvfb.pid"; sleep 1; }
+    export DISPLAY=:$1
+    [ -e "/tmp/.X11-unix/X$1" ] || { nohup Xvfb ":$1" -screen 0 1280x800x24 >"$RUN/xvfb-$1.log" 2>&1 & echo $! > "$RUN/xvfb-$1.pid"; sleep 1; }
 }
 
 stop_started() {
