@@ -180,6 +180,7 @@ namespace Woocommerce_Valvirel_Integration
             btnUpdateAllProducts.Enabled = true;
             butUpdateExistingStockPrices.Enabled = true;
             butUpdateExistingStockUnits.Enabled = true;
+            btnGetOrders.Enabled = true;
             btnSaveImages.Enabled = true;
         }
         #endregion btnSaveImages_Click

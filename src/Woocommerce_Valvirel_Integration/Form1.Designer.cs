@@ -134,6 +134,7 @@ namespace Woocommerce_Valvirel_Integration
             this.pictureBox2.Location = new System.Drawing.Point(680, 392);
             this.pictureBox2.Size = new System.Drawing.Size(190, 150);
             this.pictureBox2.SizeMode = System.Windows.Forms.PictureBoxSizeMode.Zoom;
+            this.pictureBox2.WaitOnLoad = true;
             //
             // progress
             //

@@ -238,7 +238,7 @@ namespace SqlServerStandIn
             }
             catch (Exception ex) when (ex is NpgsqlException || ex is InvalidOperationException || ex is FormatException)
             {
-                w.Error(ex.Message);
+                w.Error(ex is PostgresException pg ? pg.MessageText : ex.Message);
                 w.Done(rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0);
             }
             return w.ToArray();

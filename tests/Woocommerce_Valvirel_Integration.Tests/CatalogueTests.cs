@@ -126,6 +126,8 @@ namespace Woocommerce_Valvirel_Integration.Tests
                     Assert.True(File.Exists(Path.Combine(Harness.Uploads, file)), file);
                 }
                 Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(Harness.Uploads, "BT100.png")).Take(4));
+                Assert.DoesNotContain("problem uploading images", h.Log);
+                Assert.True(h.OnUi(() => h.Control<Button>("btnGetOrders").Enabled));
             }
         }
     }
