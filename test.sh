@@ -10,7 +10,7 @@ dotnet build -nologo -v q "$ROOT/tests/Woocommerce_Valvirel_Integration.Tests/Wo
 pg_was_down=$(pg_lsclusters -h 2>/dev/null | grep -c down)
 start_postgres
 load_database valvirel_template 8086 || exit 1
-su postgres -c "psql -p $PGPORT -qc 'drop database if exists valvirel_test with (force)' -c 'create database valvirel_test template valvirel_template'"
+copy_database valvirel_template valvirel_test
 start_sql 14330 valvirel_test
 start_ftp 2122
 unset DISPLAY

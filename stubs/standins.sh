@@ -55,6 +55,11 @@ load_database() {
     PGPASSWORD=valvirel psql -h 127.0.0.1 -p "$PGPORT" -U valvirel -qc "update woo_commerce set url = replace(url, ':8085/', ':$2/')" "$1"
 }
 
+# copy_database FROM TO: TO made anew as a copy of FROM.
+copy_database() {
+    su postgres -c "psql -p $PGPORT -qc 'drop database if exists $2 with (force)' -c 'create database $2 template $1'"
+}
+
 database_exists() {
     su postgres -c "psql -p $PGPORT -tAc \"select 1 from pg_database where datname = '$1'\"" | grep -q 1
 }

@@ -3,7 +3,7 @@
 # shop stand-in started anew (empty), the FTP root and the saved pictures emptied.
 . "$(dirname "$0")/../stubs/standins.sh"
 PGPORT=${PGPORT:-5432}
-su postgres -c "psql -p $PGPORT -qc 'drop database if exists valvirel_test with (force)' -c 'create database valvirel_test template valvirel_template'"
+copy_database valvirel_template valvirel_test
 stop_started shop-8086
 while port_open 8086; do sleep 0.1; done
 start_shop 8086

@@ -81,15 +81,15 @@ namespace SqlServerStandIn
             {
                 string names = string.Join(",", Regex.Matches(proc.Groups[2].Value, @"@(\w+)").Select(m => m.Groups[1].Value.ToLowerInvariant()));
                 return Run("insert into stub_procedures (name, params, body) values (@name, @params, @body) on conflict (name) do update set params = excluded.params, body = excluded.body",
-                    new Dictionary<string, string> { ["name"] = ProcedureName(proc.Groups[1].Value), ["params"] = names, ["body"] = proc.Groups[3].Value }, false);
+                    new Dictionary<string, string> { ["name"] = ProcedureName(proc.Groups[1].Value), ["params"] = names, ["body"] = proc.Groups[3].Value });
             }
-            return Run(Rewrite(sql), parameters, true);
+            return Run(Rewrite(sql), parameters);
         }
 
         /// <summary>Runs a stored procedure by name with its parameters.</summary>
         public BatchResult Call(string name, Dictionary<string, string> parameters)
         {
-            var found = Run("select body from stub_procedures where name = @name", new Dictionary<string, string> { ["name"] = ProcedureName(name) }, false);
+            var found = Run("select body from stub_procedures where name = @name", new Dictionary<string, string> { ["name"] = ProcedureName(name) });
             if (found.Sets[0].Rows.Count == 0)
                 throw new PostgresException("Could not find stored procedure '" + name + "'.", "ERROR", "ERROR", "42883");
             string body = (string)found.Sets[0].Rows[0][0];
@@ -100,7 +100,7 @@ namespace SqlServerStandIn
         private static string ProcedureName(string name) =>
             Regex.Replace(name, @"[\[\]]|^dbo\.", "", I).ToLowerInvariant();
 
-        private BatchResult Run(string sql, Dictionary<string, string> parameters, bool keepResults)
+        private BatchResult Run(string sql, Dictionary<string, string> parameters)
         {
             var result = new BatchResult();
             using var conn = new NpgsqlConnection(connectionString);
@@ -143,7 +143,7 @@ namespace SqlServerStandIn
                     create operator + (leftarg = text, rightarg = text, function = textcat);
                   exception when duplicate_function then null; end $$;
                   create table if not exists stub_procedures (name text primary key, params text, body text);",
-                new Dictionary<string, string>(), false);
+                new Dictionary<string, string>());
         }
 
         /// <summary>Loads a T-SQL script: batches separated by GO lines, each run as sent.</summary>

@@ -168,24 +168,12 @@ namespace WooCommerceNET.WooCommerce.v2
         public List<VariationAttribute> attributes { get; set; }
     }
 
-    public class VariationDimension
+    public class VariationDimension : ProductDimension
     {
-        public string length { get; set; }
-        public string width { get; set; }
-        public string height { get; set; }
     }
 
-    public class VariationImage
+    public class VariationImage : ProductImage
     {
-        public int? id { get; set; }
-        public DateTime? date_created { get; set; }
-        public DateTime? date_created_gmt { get; set; }
-        public DateTime? date_modified { get; set; }
-        public DateTime? date_modified_gmt { get; set; }
-        public string src { get; set; }
-        public string name { get; set; }
-        public string alt { get; set; }
-        public int? position { get; set; }
     }
 
     public class VariationAttribute

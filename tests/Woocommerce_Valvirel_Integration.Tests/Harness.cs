@@ -27,10 +27,9 @@ namespace Woocommerce_Valvirel_Integration.Tests
         public readonly Form1 Form;
         private static readonly Control Ui = StartUiThread();
 
-        public Harness(bool fresh = true)
+        public Harness()
         {
-            if (fresh)
-                Run("bash", Path.Combine(Root, "tests", "reset.sh"));
+            Reset();
             Form = (Form1)Ui.Invoke(new Func<Form1>(() =>
             {
                 var form = new Form1();
@@ -61,6 +60,9 @@ namespace Woocommerce_Valvirel_Integration.Tests
             ready.Wait();
             return ui;
         }
+
+        /// <summary>A fresh database, an empty shop and an empty FTP root.</summary>
+        public static void Reset() => Run("bash", Path.Combine(Root, "tests", "reset.sh"));
 
         private static string FindRoot()
         {

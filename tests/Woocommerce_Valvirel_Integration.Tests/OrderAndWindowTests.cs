@@ -97,7 +97,7 @@ namespace Woocommerce_Valvirel_Integration.Tests
         [Fact]
         public void CommandLineRunsGetProductsOrTheAttributeSyncAndExits()
         {
-            Harness.Run("bash", Path.Combine(Harness.Root, "tests", "reset.sh"));
+            Harness.Reset();
             Harness.Shop("products", "POST", new { name = "Widget", sku = "G2" });
             Harness.Run("mono", "Woocommerce_Valvirel_Integration.exe updateallproducts", 60000);
             Assert.Equal("G2", Harness.Scalar("select sku from SHOPIFY_PRODUCTS"));
