@@ -228,7 +228,7 @@ namespace Woocommerce_Valvirel_Integration
                                                 // parameter.
                                                 sql = @"Select PLU , DESCRIPTION , CATEGORY_" + cats.ToString() + @" as Category
                                                 from STOCK_MASTER
-                                                where ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> '')
+                                                where (ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> ''))
                                                 and CATEGORY_" + cats.ToString() + @" is not null
                                                 and isnull(CATEGORY_" + cats.ToString() + @",'') <> ''
                                                 and isnull(ONLINE_STORE,0)  =1

@@ -19,6 +19,8 @@ namespace Woocommerce_Valvirel_Integration
             WCObject wc = new WCObject(rest);
             int pageNumber;
             SqlConnection SqlConn = SqlConnect();
+            progressBarOverall.Maximum = 1;
+            progressBarOverall.Value = 0;
 
             // Slug rule: each space becomes '<>', every '><' is dropped so a run of spaces leaves
             // one '<>', that turns back into one space, and spaces become hyphens, all lowercased.

@@ -198,14 +198,10 @@ namespace Woocommerce_Valvirel_Integration
                                                     if (attributeId != null)
                                                     {
                                                         // Only i is put into the text, and it is always a
-                                                        // counter, so just the column name changes. Because
-                                                        // AND binds tighter than OR, every ITEM_TYPE 13 row
-                                                        // in STOCK_MASTER passes whatever its PARENT_PLU,
-                                                        // and the other filters apply only to the ITEM_TYPE
-                                                        // 1 branch.
+                                                        // counter, so just the column name changes.
                                                         sql = @"Select PLU , DESCRIPTION , CATEGORY_" + i.ToString() + @" as Category
                                                             from STOCK_MASTER
-                                                            where ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> '')
+                                                            where (ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> ''))
                                                             and CATEGORY_" + i.ToString() + @" is not null
                                                             and isnull(CATEGORY_" + i.ToString() + @",'') <> ''
                                                             and isnull(ONLINE_STORE,0)  =1

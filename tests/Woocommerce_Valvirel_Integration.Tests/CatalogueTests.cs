@@ -46,6 +46,9 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 Assert.Equal(categories.Count(), Harness.Shop("products/categories?per_page=100").Count());
                 Assert.Equal(3, Harness.Shop("products/attributes?per_page=100").Count());
                 Assert.Equal("Laminex,Methven", Terms("Brand"));
+                h.Click("button2");
+                h.Click("button1");
+                Assert.DoesNotContain("Oops", h.Log);
             }
         }
 
@@ -72,6 +75,9 @@ namespace Woocommerce_Valvirel_Integration.Tests
             using (var h = new Harness())
             {
                 Harness.Shop("products", "POST", new { name = "Already there", sku = "EXISTING" });
+                Harness.Sql("insert into STOCK_MASTER (PLU, SKU, BARCODE, DESCRIPTION, ITEM_TYPE, PARENT_PLU, MATRIX_ITEM, CATEGORY_1, CATEGORY_2, STOCK_GROUP, OBSOLETE, PROMOTION, ACTIVE_PRICE, ONLINE_STORE) values " +
+                    "('MX800', 'MX800', '9400001000010', 'Vanity matrix', 12, NULL, 1, NULL, NULL, 100, 0, 0, 400, 1), ('MX800-GS', 'MX800-GS', '9400001000011', 'Vanity grey small', 13, 'MX800', 1, 'Grey', 'Small', 100, 0, 0, 400, 1)");
+                Harness.Sql("insert into STOCK_CONSOLIDATION_MTD values ('MX800', 1, 0), ('MX800-GS', 1, 1)");
                 h.Click("button1");
                 h.Click("btnAddProducts");
                 var categories = Harness.Shop("products/categories?per_page=100");
@@ -106,6 +112,9 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 Assert.Equal(2, (int)large["stock_quantity"]);
                 Assert.Equal("Black & Gold,Large", string.Join(",", large["attributes"].Select(a => (string)a["option"])));
                 Assert.Equal(2, variants.Count());
+                var vanity = Harness.Product("MX800");
+                Assert.Equal("Grey", string.Join(",", Named(vanity["attributes"], "Colour")["options"]));
+                Assert.Equal("Small", string.Join(",", Named(vanity["attributes"], "Size")["options"]));
 
                 int products = Harness.Shop("products?per_page=100").Count();
                 h.Click("btnAddProducts");

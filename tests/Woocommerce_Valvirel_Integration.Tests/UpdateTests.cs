@@ -86,11 +86,16 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 var syncAll = h.Control<CheckBox>("cbSyncAll");
                 h.OnUi(() => syncAll.Checked = true);
                 Assert.False(h.OnUi(() => picker.Enabled));
+                Harness.Sql("update STOCK_MASTER set ACTIVE_PRICE = 97 where PLU = 'TAP200'");
+                Harness.Sql("update WOO_COMMERCE set LAST_WOO_SYNC = NULL");
                 h.Click("btnUpdateAllProducts");
+                Assert.DoesNotContain("Oops", h.Log);
                 Assert.Equal(205m, (decimal)Harness.Product("BT100")["regular_price"]);
+                Assert.Equal(97m, (decimal)Harness.Product("TAP200")["regular_price"]);
+                Assert.IsType<DateTime>(Harness.Scalar("select LAST_WOO_SYNC from WOO_COMMERCE"));
                 var matrix = Harness.Product("MX300");
-                Assert.Equal("White,Black & Gold", string.Join(",", matrix["attributes"].Single(a => (string)a["name"] == "Colour")["options"]));
-                Assert.Equal(2, matrix["attributes"].Count());
+                Assert.Equal("Black & Gold,White", string.Join(",", matrix["attributes"].Single(a => (string)a["name"] == "Colour")["options"].Select(o => (string)o).OrderBy(o => o)));
+                Assert.Equal("Colour,Size", string.Join(",", matrix["attributes"].Select(a => (string)a["name"])));
                 h.OnUi(() => syncAll.Checked = false);
                 Assert.True(h.OnUi(() => picker.Enabled));
             }
