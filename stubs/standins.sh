@@ -64,7 +64,8 @@ database_exists() {
     su postgres -c "psql -p $PGPORT -tAc \"select 1 from pg_database where datname = '$1'\"" | grep -q 1
 }
 
-# start_sql PORT DATABASE, start_shop PORT, start_ftp PORT: each in the background, logging to .run/.
+# start_sql PORT DATABASE, start_shop PORT UPLOADS, start_ftp PORT: each in the background, logging
+# to .run/; the shop serves the pictures in UPLOADS, the FTP server's upload folder.
 start_sql() {
     port_open "$1" && return 0
     nohup dotnet "$ROOT/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll" --port "$1" --pg "$(pg_url "$2")" >"$RUN/sql-$1.log" 2>&1 &
@@ -75,7 +76,7 @@ start_sql() {
 start_shop() {
     port_open "$1" && return 0
     nohup dotnet "$ROOT/stubs/WooCommerceServer/bin/Release/net10.0/WooCommerceServer.dll" --urls "http://127.0.0.1:$1" \
-        --key ck_valvirel --secret cs_valvirel >"$RUN/shop-$1.log" 2>&1 &
+        --key ck_valvirel --secret cs_valvirel --uploads "$2" >"$RUN/shop-$1.log" 2>&1 &
     echo $! > "$RUN/shop-$1.pid"
     wait_port "$1"
 }

@@ -6,5 +6,5 @@ PGPORT=${PGPORT:-5432}
 copy_database valvirel_template valvirel_test
 stop_started shop-8086
 while port_open 8086; do sleep 0.1; done
-start_shop 8086
+start_shop 8086 "$RUN/ftp-2122/wp-content/uploads"
 rm -rf "$RUN/ftp-2122/wp-content/uploads/"* "$ROOT/tests/Woocommerce_Valvirel_Integration.Tests/bin/Debug/net48/ValvirelWebImage"

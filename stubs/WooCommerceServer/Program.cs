@@ -1,5 +1,6 @@
 // Stand-in for the shop (WordPress with WooCommerce): the v2 REST endpoints that the program's
-// client calls, kept in memory. Settings: --urls http://127.0.0.1:PORT --key KEY --secret SECRET.
+// client calls, kept in memory, and the uploaded pictures, served from a folder. Settings:
+// --urls http://127.0.0.1:PORT --key KEY --secret SECRET [--uploads FOLDER].
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -11,9 +12,17 @@ string secret = app.Configuration["secret"] ?? "cs_valvirel";
 var shop = new Shop();
 const string api = "/wp-json/wc/v2/";
 
+string uploads = app.Configuration["uploads"];
 app.Use(async (context, next) =>
 {
     var request = context.Request;
+    // Pictures uploaded by FTP are public, as WordPress serves them.
+    if (uploads != null && request.Path.StartsWithSegments("/wp-content/uploads", out var file))
+    {
+        string path = Path.Combine(Path.GetFullPath(uploads), Path.GetFileName(file.Value ?? ""));
+        await (File.Exists(path) ? Results.File(path, "image/" + Path.GetExtension(path).TrimStart('.')) : Results.NotFound()).ExecuteAsync(context);
+        return;
+    }
     string auth = request.Headers.Authorization.ToString();
     bool allowed = auth.StartsWith("Basic ")
         ? Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))) == key + ":" + secret
@@ -39,7 +48,8 @@ app.MapPut(api + "products/{parent:int}/variations/{id:int}", async (int parent,
 app.MapGet(api + "products/categories", (HttpRequest r) => shop.Page(shop.Categories.Values, r));
 app.MapPost(api + "products/categories", async (HttpRequest r) => shop.AddCategory(await Body(r)));
 app.MapPut(api + "products/categories/{id:int}", async (int id, HttpRequest r) => shop.UpdateCategory(id, await Body(r)));
-app.MapGet(api + "products/attributes", (HttpRequest r) => shop.Page(shop.Attributes.Values, r));
+// Attributes are listed in full on every request: the shop takes no page or per_page for them.
+app.MapGet(api + "products/attributes", () => Results.Json(new JsonArray(shop.Attributes.Values.Select(a => a.DeepClone()).ToArray())));
 app.MapPost(api + "products/attributes", async (HttpRequest r) => shop.AddAttribute(await Body(r)));
 app.MapGet(api + "products/attributes/{attribute:int}/terms", (int attribute, HttpRequest r) => shop.Page(shop.Terms.Values.Where(t => (int)t["attribute_id"] == attribute), r));
 app.MapPost(api + "products/attributes/{attribute:int}/terms", async (int attribute, HttpRequest r) => shop.AddTerm(attribute, await Body(r)));
