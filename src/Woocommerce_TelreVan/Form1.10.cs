@@ -84,7 +84,7 @@ namespace Woocommerce_Valvirel_Integration
                        where STORE_ID in (select STORE_ID from STORES WITH (NOLOCK) WHERE ISNULL(ONLINE_SOH,0) = 1)
                        and isnull(OBSOLETE,0) = 0
                        and case when STOCK_GROUP.PUBLISHED_ONLINE = 0 or STOCK_SUPER_GROUP.PUBLISHED_ONLINE = 0 or STOCK_DEPARTMENT.PUBLISHED_ONLINE = 0 then 0 else 1 end = 1
-					   or isnull(STOCK_MASTER.[ONLINE_STORE],0) = 1
+					   and isnull(STOCK_MASTER.[ONLINE_STORE],0) = 1
 
                        group by
                        Item_Type,
@@ -189,7 +189,8 @@ namespace Woocommerce_Valvirel_Integration
                             Product product = new Product();
                             // The (double) cast needs a float column. Convert.ToInt32 rounds half
                             // to even, so 2.5 becomes 2 and 3.5 becomes 4. A value of 0.4 or
-                            // anything negative falls to the else branch and is sent as 0.
+                            // anything negative falls to the else branch and is sent as 0, out of
+                            // stock.
                             if(Convert.ToInt32((double)rdr["StockOnHandUnits"]) > 0)
                             {
                                 product.stock_quantity = Convert.ToInt32((double)rdr["StockOnHandUnits"]);
@@ -198,7 +199,7 @@ namespace Woocommerce_Valvirel_Integration
                             else
                             {
                                 product.stock_quantity = 0;
-                                product.in_stock = true;
+                                product.in_stock = false;
                             }
                             // These timestamps are set locally and go out with the stock fields.
                             product.date_modified = DateTime.Now;
@@ -269,7 +270,7 @@ namespace Woocommerce_Valvirel_Integration
                                 else
                                 {
                                     variation.stock_quantity = 0;
-                                    variation.in_stock = true;
+                                    variation.in_stock = false;
                                 }
 
                                 // Only the local time is set here. The GMT field stays unset,

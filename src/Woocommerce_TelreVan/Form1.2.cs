@@ -176,8 +176,8 @@ namespace Woocommerce_Valvirel_Integration
                             {
                                 name = (string)rdrproducts["ONLINE_NAME"],
                                 sku = (string)rdrproducts["SKU"],
-                                short_description = (string)rdrproducts["ONLINE_FULL_DESC"],
-                                description = (string)rdrproducts["ONLINE_SHORT_DESC"],
+                                short_description = (string)rdrproducts["ONLINE_SHORT_DESC"],
+                                description = (string)rdrproducts["ONLINE_FULL_DESC"],
                                 price = Convert.ToDecimal((double)rdrproducts["PRICE"]),
                                 regular_price = Convert.ToDecimal((double)rdrproducts["PRICE"])
                             };
@@ -297,8 +297,7 @@ namespace Woocommerce_Valvirel_Integration
                             }
 
                             // The query sums stock on hand across the stores flagged ONLINE_SOH. A
-                            // zero or negative total is sent as a quantity of 0. in_stock is set
-                            // true on both branches.
+                            // zero or negative total is sent as a quantity of 0, out of stock.
                             if (Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]) > 0)
                             {
                                 product.stock_quantity = Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]);
@@ -307,7 +306,7 @@ namespace Woocommerce_Valvirel_Integration
                             else
                             {
                                 product.stock_quantity = 0;
-                                product.in_stock = true;
+                                product.in_stock = false;
                             }
 
                             // The query turns a missing weight into 0.000, so a weight of zero is
@@ -422,10 +421,11 @@ namespace Woocommerce_Valvirel_Integration
                             }
                             catch (Exception ex)
                             {
-                                // The fallback lookup here uses .Value again, so if no
-                                // "Uncategorised" category exists, this throws out of the catch.
-                                int catid = allwooproductcategories.Find(c => c.name == "Uncategorised").id.Value;
-                                product.categories = new List<ProductCategoryLine>() { new ProductCategoryLine() { id = catid } };
+                                // If no "Uncategorised" category exists either, the product is
+                                // sent with no category.
+                                int? catid = allwooproductcategories.Find(c => c.name == "Uncategorised")?.id;
+                                if (catid != null)
+                                    product.categories = new List<ProductCategoryLine>() { new ProductCategoryLine() { id = catid } };
                                 label5.Text = "Progress: Cannot find " + (string)rdrproducts["product_type"] + " for item " + product.id + " so we adding it to the Uncategorised category...";
                                 OutToLog(ex.Message.ToString());
                             }
@@ -607,7 +607,7 @@ namespace Woocommerce_Valvirel_Integration
                                     }
 
                                     // The stock rule matches the parent's: a zero or negative
-                                    // total becomes 0, with in_stock true.
+                                    // total becomes 0, out of stock.
                                     if (Convert.ToInt32((double)rdrattrib["StockOnHandUnits"]) > 0)
                                     {
                                         variation.stock_quantity = Convert.ToInt32((double)rdrattrib["StockOnHandUnits"]);
@@ -616,7 +616,7 @@ namespace Woocommerce_Valvirel_Integration
                                     else
                                     {
                                         variation.stock_quantity = 0;
-                                        variation.in_stock = true;
+                                        variation.in_stock = false;
                                     }
                                     // A zero weight is left unset, as for the parent.
                                     if (Convert.ToDecimal((decimal)rdrattrib["Weight"]) != 0)

@@ -74,11 +74,12 @@ namespace Woocommerce_Valvirel_Integration
                         // when it is done.
                         button2_Click(sender, e);
                         break;
-                    // These arguments are accepted but start no work. A run with them leaves the
-                    // form open and idle.
+                    // These run Sync Products and Update Prices, which exit in the same way.
                     case "updateproducts":
+                        btnAddProducts_Click(sender, e);
                         break;
                     case "updateprices":
+                        butUpdateExistingStockPrices_Click(sender, e);
                         break;
                     case "updatecategories":
                         button1_Click(sender, e);

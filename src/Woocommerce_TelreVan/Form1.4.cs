@@ -35,8 +35,8 @@ namespace Woocommerce_TelreVan
                 {
                     List<ProductAttribute> brandattributes = new List<ProductAttribute>();
                     var page = pageNumber.ToString();
-                    // Only the first page of up to 50 attributes is read, so any lookup by name
-                    // sees just those.
+                    // The first page is read, on which the shop lists every attribute whatever
+                    // the page size.
                     List<ProductAttribute> getBrandAttributes = await wc.Attribute.GetAll(new Dictionary<string, string>()
                         { { "page", page }, { "per_page", "50" } });
 
@@ -74,8 +74,11 @@ namespace Woocommerce_TelreVan
                         { { "page", page }, { "per_page", "50" } });
 
                         // The query always returns "Brand" as parent, so every term goes under
-                        // that attribute's id.
-                        int parentid = getBrandAttributes.Find(c => c.name == (string)rdr["parent"]).id.Value;
+                        // that attribute's id. With no Brand attribute (its add failed above) the
+                        // term is skipped.
+                        int? parentid = getBrandAttributes.Find(c => c.name == (string)rdr["parent"])?.id;
+                        if (parentid == null)
+                            continue;
 
                         ProductAttributeTerm brandAttributeTerm = new ProductAttributeTerm
                         {
@@ -87,7 +90,7 @@ namespace Woocommerce_TelreVan
                         {
                             // A failed add, such as a term that already exists, is logged and the
                             // loop moves on to the next row.
-                            await wc.Attribute.Terms.Add(brandAttributeTerm, parentid);
+                            await wc.Attribute.Terms.Add(brandAttributeTerm, parentid.Value);
                             label5.Text = "Progress: Adding attribute term " + parentid + " " + (string)rdr["term"];
                         }
                         catch (Exception ex)
@@ -174,9 +177,12 @@ namespace Woocommerce_TelreVan
                     {
                         while (rdr1.Read())
                         {
-                            // The parent is matched by exact name against the first page of
-                            // attributes only.
-                            int parentid = getAttributes.Find(c => c.name == (string)rdr1["parent"]).id.Value;
+                            // The parent is matched by exact name against the attributes, which
+                            // the shop lists in full on the first page. A term whose attribute is
+                            // not in the shop (its add failed above) is skipped.
+                            int? parentid = getAttributes.Find(c => c.name == (string)rdr1["parent"])?.id;
+                            if (parentid == null)
+                                continue;
 
                             ProductAttributeTerm productAttributeTerm = new ProductAttributeTerm
                             {
@@ -185,7 +191,7 @@ namespace Woocommerce_TelreVan
 
                             try
                             {
-                                await wc.Attribute.Terms.Add(productAttributeTerm, parentid);
+                                await wc.Attribute.Terms.Add(productAttributeTerm, parentid.Value);
                                 label5.Text = "Progress: Adding attribute term " + parentid + " " + (string)rdr1["term"];
                             }
                             catch (Exception ex)

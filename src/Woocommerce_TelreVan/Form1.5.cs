@@ -110,7 +110,7 @@ namespace Woocommerce_TelreVan
             // into "&" for display.
             sql = @"select isnull(Replace(a.ONLINE_DESCRIPTION,'&','&amp;'), Replace(a.Description,'&','&amp;')) as category, lower(replace(replace(replace(replace(isnull(a.ONLINE_DESCRIPTION, a.Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug, isnull(Replace(b.ONLINE_DESCRIPTION,'&','&amp;'), Replace(b.Description,'&','&amp;')) as parent 
                     from STOCK_SUPER_GROUP a, STOCK_DEPARTMENT b
-                    where a.PUBLISHED_ONLINE = 1 and a.DEPARTMENT_ID = b.ROWID
+                    where a.PUBLISHED_ONLINE = 1 and b.PUBLISHED_ONLINE = 1 and a.DEPARTMENT_ID = b.ROWID
 ";
             using (SqlCommand cmd = new SqlCommand(sql, SqlConn))
             {
@@ -235,12 +235,13 @@ namespace Woocommerce_TelreVan
                 getCategories = await wc.Category.GetAll(options);
             }
 
-            // Only groups whose super group is also published are read, so a group under an
-            // unpublished super group is never sent. The rows are ordered by description, which
-            // sets the order they are processed and logged in.
+            // Only groups whose super group and its department are also published are read, so
+            // a group under an unpublished super group or department is never sent. The rows are
+            // ordered by description, which sets the order they are processed and logged in.
             sql = @"select isnull(Replace(a.ONLINE_DESCRIPTION,'&','&amp;'), Replace(a.Description,'&','&amp;')) as category, lower(replace(replace(replace(replace(isnull(a.ONLINE_DESCRIPTION, a.Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug, isnull(replace(b.ONLINE_DESCRIPTION,'&','&amp;'), replace(b.Description,'&','&amp;')) as parent 
                     from STOCK_GROUP a, STOCK_SUPER_GROUP b
                     where a.PUBLISHED_ONLINE = 1  and b.PUBLISHED_ONLINE = 1 and a.SUPER_GROUP = b.ROWID
+                    and b.DEPARTMENT_ID in (select ROWID from STOCK_DEPARTMENT where PUBLISHED_ONLINE = 1)
 					order by a.Description";
             using (SqlCommand cmd = new SqlCommand(sql, SqlConn))
             {
@@ -347,6 +348,7 @@ namespace Woocommerce_TelreVan
             btnUpdateAllProducts.Enabled = true;
             butUpdateExistingStockPrices.Enabled = true;
             butUpdateExistingStockUnits.Enabled = true;
+            btnGetOrders.Enabled = true;
         }
     }
 }

@@ -29,8 +29,9 @@ namespace Woocommerce_TelreVan
 
                 var pageNumber = 1;
                 var page = pageNumber.ToString();
-                // Only page 1 of up to 100 processing orders is requested here. getOrders is also
-                // the list searched later when matching invoices to store orders.
+                // Page 1 of up to 100 processing orders is requested here. The loop below asks for
+                // the next page while a page comes back full, and orders, the list of every page,
+                // is the one searched later when matching invoices to store orders.
                 var getOrders = await wc.Order.GetAll(new Dictionary<string, string>()
                     {
                         { "page", page },
@@ -138,6 +139,8 @@ namespace Woocommerce_TelreVan
                         SqlConn.Dispose();
                     }
                     OutToLog("Orders..." + pageNumber.ToString());
+                    orders.AddRange(getOrders);
+                    getOrders = await wc.Order.GetAll(new Dictionary<string, string>() { { "page", pageNumber.ToString() }, { "per_page", "100" }, { "status", "processing" } });
                 }
 
                 SqlConnection SqlConn1 = SqlConnect();
@@ -163,7 +166,6 @@ namespace Woocommerce_TelreVan
                 }
 
                 //Invoice to complete
-                Order ord = new Order();
                 // Joins each invoice a to the invoice b it refers to through REFUND_INVOICE,
                 // limited to "Online" sales with b.TENDERED of 1 or 2. Invoices already in
                 // SHOPIFY_ORDERS_LOG are skipped, so an invoice is reported back only until it is
@@ -179,10 +181,13 @@ namespace Woocommerce_TelreVan
                 {
                     while (rdr1.Read())
                     {
-                        // LAST_MOD_TYPE of the referenced invoice holds the store order id. The
-                        // order must be among the orders fetched above, because Find returns null
-                        // when there is no match.
-                        int? orderid = getOrders.Find(c => c.id == Convert.ToInt32((string)rdr1["LAST_MOD_TYPE"])).id.Value;
+                        // LAST_MOD_TYPE of the referenced invoice holds the store order id. It is
+                        // looked up among the orders fetched above; an order no longer processing
+                        // is passed over.
+                        int? orderid = orders.Find(c => c.id == Convert.ToInt32((string)rdr1["LAST_MOD_TYPE"]))?.id;
+                        if (orderid == null)
+                            continue;
+                        Order ord = new Order();
                         // TENDERED here is read from invoice a. A value of 1 only builds a note
                         // and never writes the log, so such invoices are selected again on later
                         // runs.
@@ -198,9 +203,6 @@ namespace Woocommerce_TelreVan
                             // nothing is logged.
                             if (Convert.ToInt32(rdr1["TENDERED"]) == 9)
                             {
-                                // ord is one object shared by every row, so a status or note set
-                                // for an earlier invoice is still present when a later order is
-                                // updated.
                                 ord.status = "on-hold";
                                 label5.Text = "Progress: Sales Order " + (string)(rdr1["REFUND_INVOICE"]) + " invoiced : " + (string)(rdr1["INVOICE_NO"]);
                             }
@@ -236,13 +238,13 @@ namespace Woocommerce_TelreVan
                     }
                 }
 
-                progressBarItemStepping.Value = progressBarItemStepping.Value + 1;
+                progressBarItemStepping.PerformStep();
 
                 SqlConn1.Dispose();
-
+                OutToLog("All orders sync'd successfully...");
             }
-            catch (Exception)
-            { OutToLog("All orders sync'd successfully..."); }
+            catch (Exception e)
+            { OutToLog("Oops : " + e.Message.ToString()); }
         }
 
         /// <summary>
@@ -257,8 +259,9 @@ namespace Woocommerce_TelreVan
                 var pageNumber = 1;
 
                 bool endWhile = false;
-                // Paging follows the store's full order list, 50 per page, and stops at the first
-                // empty page. The rows themselves come from the single order fetched by id.
+                // Paging follows the store's full order list, 50 per page, and stops once the rows
+                // are stored, or at an empty page. The rows themselves come from the single order
+                // fetched by id.
                 while (!endWhile)
                 {
                     var page = pageNumber.ToString();
@@ -303,6 +306,7 @@ namespace Woocommerce_TelreVan
                             { OutToLog("Oops : " + e.Message.ToString()); }
                         }
                         SqlConn.Dispose();
+                        endWhile = true;
                     }
                     else
                     {
@@ -327,8 +331,9 @@ namespace Woocommerce_TelreVan
                 var pageNumber = 1;
 
                 bool endWhile = false;
-                // As with shipping, paging walks the full order list and ends at the first empty
-                // page, while the rows come from the order fetched by parentId.
+                // As with shipping, paging walks the full order list and ends once the rows are
+                // stored, or at an empty page, while the rows come from the order fetched by
+                // parentId.
                 while (!endWhile)
                 {
                     var page = pageNumber.ToString();
@@ -378,6 +383,7 @@ namespace Woocommerce_TelreVan
                             { OutToLog("Oops : " + e.Message.ToString()); }
                         }
                         SqlConn.Dispose();
+                        endWhile = true;
                     }
                     else
                     {

@@ -205,8 +205,8 @@ namespace Woocommerce_TelreVan
                             {
                                 pro.on_sale = false;
                                 // Without a promotion PromoPrice equals ACTIVE_PRICE, so
-                                // sale_price is sent equal to regular_price here. AddProducts
-                                // sends 0 in the same case.
+                                // sale_price is sent equal to regular_price here, as AddProducts
+                                // does.
                                 pro.sale_price = Convert.ToDecimal(rdrproducts["PROMOPRICE"]);
 
                             }
@@ -523,9 +523,9 @@ namespace Woocommerce_TelreVan
                             else
                             {
                                 pro.on_sale = false;
-                                // Without a promotion the new product gets a sale price of 0,
-                                // whereas UpdateProducts sends PromoPrice.
-                                pro.sale_price = 0;
+                                // Without a promotion PromoPrice equals ACTIVE_PRICE, as
+                                // UpdateProducts sends it.
+                                pro.sale_price = Convert.ToDecimal(rdr["PROMOPRICE"]);
                             }
 
 

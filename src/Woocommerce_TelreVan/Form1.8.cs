@@ -178,8 +178,8 @@ namespace Woocommerce_Valvirel_Integration
 								{
 									sku = (string)rdrproducts["sku"],
 									name = (string)rdrproducts["ONLINE_NAME"],
-									short_description = (string)rdrproducts["ONLINE_FULL_DESC"],
-									description = (string)rdrproducts["ONLINE_SHORT_DESC"],
+									short_description = (string)rdrproducts["ONLINE_SHORT_DESC"],
+									description = (string)rdrproducts["ONLINE_FULL_DESC"],
 									price = new decimal?(Convert.ToDecimal((double)rdrproducts["PRICE"])),
 									regular_price = new decimal?(Convert.ToDecimal((double)rdrproducts["PRICE"]))
 								};
@@ -189,10 +189,9 @@ namespace Woocommerce_Valvirel_Integration
 								if (Convert.ToInt32((int)rdrproducts["ITEMTYPE"]) == 12 | Convert.ToInt32((int)rdrproducts["ITEMTYPE"]) == 22)
 								{
 									prod.type = "variable";
-									// page here still holds the value left over from the category
-									// paging loop, so the attribute request asks for that page
-									// rather than the first one.
-									List<ProductAttribute> attributes = await wooCommerce.Attribute.GetAll(new Dictionary<string, string>() { { "page", page }, { "per_page", "100" } });
+									// The attribute request asks for the first page, on which the
+									// shop lists every attribute.
+									List<ProductAttribute> attributes = await wooCommerce.Attribute.GetAll(new Dictionary<string, string>() { { "page", "1" }, { "per_page", "100" } });
 									sql = "Select sm.PLU, ssc.Description\r\n                                            from Stock_master sm , STOCK_CATEGORY sc , STOCK_CATEGORY_LINK scl , STOCK_SUB_CATEGORY ssc\r\n                                            where sm.MATRIX_ITEM = sc.ROWID\r\n                                            and sc.ROWID = scl.CATEGORY_ID\r\n                                            and ssc.ROWID= scl.SUB_CATEGORY_ID\r\n                                            and sm.PLU = @SKU";
 									List<ProductAttributeLine> attributeLines = new List<ProductAttributeLine>();
 									// catno follows the order of the attribute rows, so the Nth
@@ -207,10 +206,8 @@ namespace Woocommerce_Valvirel_Integration
 											while (rdrattr.Read())
 											{
 												// Find returns null when no store attribute has this
-												// name, and .id.Value is then read straight away, so
-												// a name that is not in the store throws here before
-												// the HasValue test runs.
-												int? attrid = new int?(attributes.Find((ProductAttribute a) => a.name == (string)rdrattr["Description"]).id.Value);
+												// name, and the HasValue test then skips it.
+												int? attrid = attributes.Find((ProductAttribute a) => a.name == (string)rdrattr["Description"])?.id;
 												if (attrid.HasValue)
 												{
 													// The column name cannot be passed as a parameter,
@@ -221,7 +218,7 @@ namespace Woocommerce_Valvirel_Integration
 													{
 														"Select PLU , DESCRIPTION , CATEGORY_",
 														catno.ToString(),
-														" as Category\r\n                                                        from STOCK_MASTER\r\n                                                        where ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> '')\r\n                                                        and CATEGORY_",
+														" as Category\r\n                                                        from STOCK_MASTER\r\n                                                        where (ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> ''))\r\n                                                        and CATEGORY_",
 														catno.ToString(),
 														" is not null\r\n                                                        and isnull(CATEGORY_",
 														catno.ToString(),
@@ -277,12 +274,11 @@ namespace Woocommerce_Valvirel_Integration
 									prod.on_sale = new bool?(false);
 									prod.sale_price = new decimal?(Convert.ToDecimal((double)rdrproducts["PROMOPRICE"]));
 								}
-								// Negative stock on hand is sent as 0, and in_stock stays true
-								// either way.
+								// Negative stock on hand is sent as 0, out of stock.
 								if (Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]) <= 0)
 								{
 									prod.stock_quantity = new int?(0);
-									prod.in_stock = new bool?(true);
+									prod.in_stock = new bool?(false);
 								}
 								else
 								{
@@ -321,10 +317,10 @@ namespace Woocommerce_Valvirel_Integration
 									{
 										List<ProductImage> images = new List<ProductImage>();
                                         string urlStr = ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
-                                        bool flag11 = Directory.Exists(currentFolder);
+                                        bool flag11 = Directory.Exists(currentFolder + WebImageFolder);
                                         if (!flag11)
                                         {
-                                            Directory.CreateDirectory(currentFolder);
+                                            Directory.CreateDirectory(currentFolder + WebImageFolder);
                                         }
 
 										if (rdrimgs.HasRows)
@@ -364,10 +360,9 @@ namespace Woocommerce_Valvirel_Integration
 													{
 														// Every new image reuses the id of the existing
 														// image whose name matches the product name, and
-														// there is one entry per existing image; Find
-														// returns null when no name matches, and .id then
-														// throws.
-														imgid = impimage.Find((ProductImage i) => i.name == existingprod.name).id;
+														// there is one entry per existing image; when no
+														// name matches, the id is left empty.
+														imgid = impimage.Find((ProductImage i) => i.name == existingprod.name)?.id;
 														foreach (ProductImage image in impimage)
 														{
 															images.Add(new ProductImage
@@ -402,8 +397,8 @@ namespace Woocommerce_Valvirel_Integration
 								try
 								{
 									// A product whose group has no store category of the same name
-									// goes to 'Uncategorised', which has to exist in the store or
-									// the Find in the catch block throws as well.
+									// goes to 'Uncategorised', or to no category when the store has
+									// none of that name either.
 									if (catlist.Exists((ProductCategory c) => c.name == (string)rdrproducts["product_type"]))
 									{
 										int uncat = catlist.Find((ProductCategory c) => c.name == (string)rdrproducts["product_type"]).id.Value;
@@ -430,12 +425,13 @@ namespace Woocommerce_Valvirel_Integration
 								catch (Exception ex)
 								{
 									Exception exc = ex;
-									int uncat = catlist.Find((ProductCategory c) => c.name == "Uncategorised").id.Value;
+									int? uncat = catlist.Find((ProductCategory c) => c.name == "Uncategorised")?.id;
+									if (uncat != null)
 									prod.categories = new List<ProductCategoryLine>
 									{
 										new ProductCategoryLine
 										{
-											id = new int?(uncat)
+											id = uncat
 										}
 									};
 									// prod.id is still unset at this point, so the message shows
@@ -549,7 +545,7 @@ namespace Woocommerce_Valvirel_Integration
 								if (Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]) <= 0)
 								{
 									prod.stock_quantity = new int?(0);
-									prod.in_stock = new bool?(true);
+									prod.in_stock = new bool?(false);
 								}
 								else
 								{
@@ -574,10 +570,10 @@ namespace Woocommerce_Valvirel_Integration
 									using (SqlDataReader rdrimgs = cmdimg2.ExecuteReader())
 									{
 										string urlStr = ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
-										bool flag12 = Directory.Exists(currentFolder);
+										bool flag12 = Directory.Exists(currentFolder + WebImageFolder);
 										if (!flag12)
 										{
-											Directory.CreateDirectory(currentFolder);
+											Directory.CreateDirectory(currentFolder + WebImageFolder);
 										}
 										while (rdrimgs.Read())
 										{

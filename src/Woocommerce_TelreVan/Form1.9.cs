@@ -48,7 +48,7 @@ namespace Woocommerce_TelreVan
                 }
                 // these are new products, get ready to add them:
                 var newProduct = new Product();
-                newProduct.regular_price = (string)rdr["Regular Price"];
+                newProduct.regular_price = rdr["Regular Price"] as string;
                 // Rows with no regular price exist only as parents for variation rows and are not
                 // created as products.
                 if(newProduct.regular_price == "" || newProduct.regular_price == null)
@@ -92,10 +92,9 @@ namespace Woocommerce_TelreVan
                 Product master = null;
                 foreach (Product prod in p)
                 {  // in case the product is in the database, we check if its in the database as the variation, and if so we set the 'master' variable representing the master product  
-                    // Master_SKU may hold either the parent's SKU or its shop id. If it matches no
-                    // SKU and a product has an id, it must be numeric text, or the conversion
-                    // throws.
-                    if (prod.sku == (string)rdr1["Master_SKU"] || (prod.id != null && prod.id == Convert.ToInt32((string)rdr1["Master_SKU"]))) // site is using rehance ID rather than SKU
+                    // Master_SKU may hold either the parent's SKU or its shop id, compared as
+                    // text.
+                    if (prod.sku == (string)rdr1["Master_SKU"] || (prod.id != null && prod.id.ToString() == (string)rdr1["Master_SKU"])) // site is using rehance ID rather than SKU
                     {
                         master = prod;
                         break;
@@ -138,8 +137,8 @@ namespace Woocommerce_TelreVan
                         capy = await new2.Product.Get(variation.id).ConfigureAwait(true);
 
                         // The variation's own SKU is kept as the first option of an attribute
-                        // named "SKU". First() throws if no such attribute exists.
-                        string sku = (from n in capy.attributes where n.name == "SKU" select n.options[0]).First();
+                        // named "SKU". Without one, sku is null and matches no row.
+                        string sku = (from n in capy.attributes where n.name == "SKU" select n.options[0]).FirstOrDefault();
                         
 
                     // Shop variations whose SKU is not among this parent's rows are deleted.

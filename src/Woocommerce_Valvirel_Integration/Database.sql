@@ -66,7 +66,7 @@ WHERE Id = CAST(@ID AS nvarchar(20))
 GO
 -- Online items with their stock on hand and their tag.
 CREATE PROCEDURE GetWebProducts AS
-SELECT RTRIM(sm.PLU) sku, CAST(CAST(ISNULL(SUM(c.STOCK_ON_HAND_UNITS), 0) AS int) AS nvarchar(20)) stock_quantity, ISNULL(sm.HASHTAG2, '') hashtag2
+SELECT RTRIM(sm.PLU) sku, CAST(CAST(ISNULL(SUM(c.STOCK_ON_HAND_UNITS), 0) AS int) AS nvarchar(20)) stock_quantity, sm.HASHTAG2 hashtag2
 FROM STOCK_MASTER sm LEFT JOIN STOCK_CONSOLIDATION_MTD c
   ON c.PLU = sm.PLU AND c.STORE_ID IN (SELECT STORE_ID FROM STORES WHERE ISNULL(ONLINE_SOH, 0) = 1)
 WHERE ISNULL(sm.ONLINE_STORE, 0) = 1 AND ISNULL(sm.OBSOLETE, 0) = 0

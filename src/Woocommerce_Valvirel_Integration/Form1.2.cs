@@ -303,9 +303,12 @@ namespace Woocommerce_Valvirel_Integration
                         ["per_page"] = "50"
                     });
 
-                    // The attribute must appear on that first page of 50. Its id is the parent to
-                    // which the brand term is added.
-                    int parentid = getBrandAttributes.Find(c => c.name == (string)rdr["parent"]).id.Value;
+                    // The shop lists every attribute whatever the page size. Its id is the parent to
+                    // which the brand term is added; with no Brand attribute (its add failed above)
+                    // the term is skipped.
+                    int? parentid = getBrandAttributes.Find(c => c.name == (string)rdr["parent"])?.id;
+                    if (parentid == null)
+                        continue;
 
                     ProductAttributeTerm brandAttributeTerm = new ProductAttributeTerm
                     {
@@ -315,7 +318,7 @@ namespace Woocommerce_Valvirel_Integration
 
                     try
                     {
-                        var x = await wc.Attribute.Terms.Add(brandAttributeTerm, parentid);
+                        var x = await wc.Attribute.Terms.Add(brandAttributeTerm, parentid.Value);
                         label5.Text = "Progress: Adding attribute term " + parentid + " " + (string)rdr["term"];
                     } catch (Exception ex)
                     {
@@ -409,7 +412,7 @@ namespace Woocommerce_Valvirel_Integration
 
                 //now append the attribute terms
                 //using our attribute table
-                sql = @"select replace(b.DESCRIPTION,'&','&amp;') term, a.DESCRIPTION as parent
+                sql = @"select replace(b.DESCRIPTION,'&','&amp;') term, replace(a.DESCRIPTION,'&','&amp;') as parent
                             from STOCK_SUB_CATEGORY a, STOCK_SUB_CATEGORY_DESCRIPTIONS b
                             WHERE a.ROWID = b.SUB_CATEGORY_ID";
 
@@ -419,10 +422,13 @@ namespace Woocommerce_Valvirel_Integration
                 {
                     while (rdr1.Read())
                     {
-                        // Find looks up the parent attribute by its raw description, and the
-                        // .id.Value of the match becomes the attribute id to which the term is
-                        // posted.
-                        int parentid = getAttributes.Find(c => c.name == (string)rdr1["parent"]).id.Value;
+                        // Find looks up the parent attribute by its description, with & written
+                        // as &amp; as the attribute was added, and the id of the match becomes the
+                        // attribute id to which the term is posted. A term whose attribute is not
+                        // in the shop (its add failed above) is skipped.
+                        int? parentid = getAttributes.Find(c => c.name == (string)rdr1["parent"])?.id;
+                        if (parentid == null)
+                            continue;
                         ProductAttributeTerm productAttributeTerm = new ProductAttributeTerm
                         {
                             name = (string)rdr1["term"]
@@ -434,7 +440,7 @@ namespace Woocommerce_Valvirel_Integration
                             // The term is posted under that attribute id. A failure, such as the
                             // term already existing, is logged and the loop moves on to the next
                             // row.
-                            var x = await wc.Attribute.Terms.Add(productAttributeTerm, parentid);
+                            var x = await wc.Attribute.Terms.Add(productAttributeTerm, parentid.Value);
                             label5.Text = "Progress: Adding attribute term " + parentid + " " + (string)rdr1["term"];
                         } catch (Exception ex)
                         {

@@ -26,7 +26,7 @@ namespace Woocommerce_Valvirel_Integration
             // one '<>', that turns back into one space, and spaces become hyphens, all lowercased.
             // For example, "Fresh  Fruit" with two spaces becomes "fresh-fruit". Any other
             // punctuation stays in the slug.
-            sql = "select isnull(ONLINE_DESCRIPTION, Description) as category, lower(replace(replace(replace(replace(isnull(ONLINE_DESCRIPTION, Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug " +
+            sql = "select isnull(Replace(ONLINE_DESCRIPTION,'&','&amp;'), Replace(Description,'&','&amp;')) as category, lower(replace(replace(replace(replace(isnull(ONLINE_DESCRIPTION, Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug " +
                         "from STOCK_DEPARTMENT WITH (NOLOCK)" +
                         "where PUBLISHED_ONLINE = 1";
 
@@ -55,8 +55,9 @@ namespace Woocommerce_Valvirel_Integration
 
                     ProductCategory category = new ProductCategory { name = (string)rdrdept["category"], slug = (string)rdrdept["slug"] };
 
-                    // Matching is by exact, case-sensitive name against the shop's list. A name
-                    // that differs only in case or encoding is added as a new category.
+                    // Matching is by exact, case-sensitive name against the shop's list, with &
+                    // written as &amp; as the shop returns it. A name that differs only in case is
+                    // added as a new category.
                     if (!allwooproductcategories.Exists(c => c.name == category.name))
                     {
                         try
@@ -93,7 +94,7 @@ namespace Woocommerce_Valvirel_Integration
             // before that encoding.
             sql = "select isnull(Replace(a.ONLINE_DESCRIPTION,'&','&amp;'), Replace(a.Description,'&','&amp;')) as category, lower(replace(replace(replace(replace(isnull(a.ONLINE_DESCRIPTION, a.Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug, isnull(Replace(b.ONLINE_DESCRIPTION,'&','&amp;'), Replace(b.Description,'&','&amp;')) as parent " +
                     "from STOCK_SUPER_GROUP a, STOCK_DEPARTMENT b\r\n" +
-                    "where a.PUBLISHED_ONLINE = 1 and a.DEPARTMENT_ID = b.ROWID\r\n";
+                    "where a.PUBLISHED_ONLINE = 1 and b.PUBLISHED_ONLINE = 1 and a.DEPARTMENT_ID = b.ROWID\r\n";
 
             using (SqlCommand cmd = new SqlCommand(sql, SqlConn))
             using (SqlDataReader rdr = cmd.ExecuteReader())
@@ -204,11 +205,12 @@ namespace Woocommerce_Valvirel_Integration
             }
 
 
-            // Only groups whose super group is also published are read. The parent is looked up by
-            // the super group's encoded name.
+            // Only groups whose super group and its department are also published are read. The
+            // parent is looked up by the super group's encoded name.
             sql = "select isnull(Replace(a.ONLINE_DESCRIPTION,'&','&amp;'), Replace(a.Description,'&','&amp;')) as category, lower(replace(replace(replace(replace(isnull(a.ONLINE_DESCRIPTION, a.Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug, isnull(replace(b.ONLINE_DESCRIPTION,'&','&amp;'), replace(b.Description,'&','&amp;')) as parent " +
                 "from STOCK_GROUP a, STOCK_SUPER_GROUP b\r\n" +
                 "where a.PUBLISHED_ONLINE = 1  and b.PUBLISHED_ONLINE = 1 and a.SUPER_GROUP = b.ROWID\r\n" +
+                "and b.DEPARTMENT_ID in (select ROWID from STOCK_DEPARTMENT where PUBLISHED_ONLINE = 1)\r\n" +
                 "order by a.Description";
 
             using (SqlCommand cmd = new SqlCommand(sql, SqlConn))

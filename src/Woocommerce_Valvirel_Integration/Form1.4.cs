@@ -20,7 +20,7 @@ namespace Woocommerce_Valvirel_Integration
         /// <summary>
         /// Both branches run GetProducts and then UpdateProductsPrices. With no command-line
         /// argument the buttons are locked during the run and unlocked afterwards. With any
-        /// argument they stay disabled once the run ends.
+        /// argument the program exits once the run ends.
         /// </summary>
         private async void butUpdateExistingStockPrices_Click(object sender, EventArgs e)
         {
@@ -86,6 +86,7 @@ namespace Woocommerce_Valvirel_Integration
                 }
                 OutToLog("\r\nProcess complete...");
                 label5.Text = "Progress: All data sync'd...";
+                Environment.Exit(0);
             }
         }
         private static void AddSqlValues(SqlCommand cmd, params object[] values)
@@ -107,8 +108,8 @@ namespace Woocommerce_Valvirel_Integration
                 WCObject wc = new WCObject(rest);
                 int pageNumber = 1;
                 string page = pageNumber.ToString();
-                // Only page 1 is requested here. The page size of 100 is the limit the loop below
-                // compares against.
+                // Page 1 is requested here. The loop below asks for the next page while a page
+                // comes back full (100 orders) and stages them all once a shorter page arrives.
                 List<Order> getOrders = await wc.Order.GetAll(new Dictionary<string, string>
                 {
                     {
@@ -207,6 +208,8 @@ namespace Woocommerce_Valvirel_Integration
                         }
 
                         OutToLog("Orders..." + pageNumber.ToString());
+                        orders.AddRange(getOrders);
+                        getOrders = await wc.Order.GetAll(new Dictionary<string, string> { { "page", pageNumber.ToString() }, { "per_page", "100" }, { "status", "processing" } });
                     }
                 }
                 SqlConnection SqlConn1 = SqlConnect();
@@ -243,7 +246,7 @@ namespace Woocommerce_Valvirel_Integration
                             // LAST_MOD_TYPE holds the shop order id. It is looked up only among
                             // the orders fetched above; an order no longer processing is passed
                             // over.
-                            int? orderid = getOrders.Find(c => c.id == Convert.ToInt32((string)rdr1["LAST_MOD_TYPE"]))?.id;
+                            int? orderid = orders.Find(c => c.id == Convert.ToInt32((string)rdr1["LAST_MOD_TYPE"]))?.id;
                             if (orderid == null)
                                 continue;
                             Order ord = new Order();
@@ -295,12 +298,14 @@ namespace Woocommerce_Valvirel_Integration
                         }
                     }
                 }
-                progressBarItemStepping.Value++;
+                progressBarItemStepping.PerformStep();
                 SqlConn1.Dispose();
-            }
-            catch (Exception)
-            {
                 OutToLog("All orders sync\'d successfully...");
+            }
+            catch (Exception ex)
+            {
+                ErrorLogging(ex);
+                OutToLog("Oops : " + ex.Message.ToString());
             }
 
         }
@@ -320,8 +325,8 @@ namespace Woocommerce_Valvirel_Integration
                     if (endWhile)
                         break;
                     string page = pageNumber.ToString();
-                    // This page of all orders only drives the loop. Each non-empty page repeats
-                    // the insert for the same order, and the loop ends at the first empty page.
+                    // This page of all orders only drives the loop. A non-empty page stores the
+                    // order's shipping lines once and ends the loop, as does an empty page.
                     List<Order> getShippingItems = await wc.Order.GetAll(new Dictionary<string, string>
                     {
                         {
@@ -361,6 +366,7 @@ namespace Woocommerce_Valvirel_Integration
                             }
                         }
                         SqlConn.Dispose();
+                        endWhile = true;
                     }
                     else {
                         endWhile = true;
@@ -391,7 +397,7 @@ namespace Woocommerce_Valvirel_Integration
                         break;
                     string page = pageNumber.ToString();
                     // As with shipping, only the page count from this call is used. The loop stops
-                    // when a page comes back empty.
+                    // once the lines are stored, or when a page comes back empty.
                     List<Order> getLineItems = await wc.Order.GetAll(new Dictionary<string, string>
                     {
                         {
@@ -429,6 +435,7 @@ namespace Woocommerce_Valvirel_Integration
                             }
                         }
                         SqlConn.Dispose();
+                        endWhile = true;
                     }
                     else {
                         endWhile = true;

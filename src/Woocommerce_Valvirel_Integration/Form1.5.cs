@@ -187,13 +187,13 @@ namespace Woocommerce_Valvirel_Integration
 
         #region About
         /// <summary>
-        /// Encodes the image file under ValvirelWebImage in the working directory, keeping its
-        /// original format.
+        /// Encodes the image file fileName under ValvirelWebImage in the working directory, keeping
+        /// its original format.
         /// </summary>
-        public string ImageToBase64()
+        public string ImageToBase64(string fileName)
         {
             string foo = Directory.GetCurrentDirectory(); //Add directory 
-            foo += WebImageFolder;
+            foo += WebImageFolder + fileName;
             using (Image image = Image.FromFile(foo))
             {
                 using (MemoryStream m = new MemoryStream())

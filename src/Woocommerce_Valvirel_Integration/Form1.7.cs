@@ -57,9 +57,8 @@ namespace Woocommerce_Valvirel_Integration
                 }
                 else
                 {
-                    // The date is passed as the text of the picker. SQL Server converts that text,
-                    // so the comparison depends on the picker's format and the server's date
-                    // settings.
+                    // The date is passed as the picker's date, from its midnight, so the comparison
+                    // does not depend on the picker's format or the server's date settings.
                     sql = "SELECT* from WOOStockUpdate where LAST_STOCK_TAKE >= @lastSync Order by CASE WHEN WooItemType =1 Then 1 else 2 end, product_type";
                 }
                 
@@ -70,7 +69,7 @@ namespace Woocommerce_Valvirel_Integration
                     {
                         // A value for @lastSync is added even when the sync-all query has no such
                         // parameter. SQL Server accepts an unused parameter.
-                        cmd1.Parameters.AddWithValue("@lastSync", dtDateLastSync.Text);
+                        cmd1.Parameters.AddWithValue("@lastSync", dtDateLastSync.Value.Date);
 
                     using (var rdrproducts = cmd1.ExecuteReader())
                     {
@@ -95,8 +94,7 @@ namespace Woocommerce_Valvirel_Integration
                         }
 
                         // page is reset to 1 here for the categories. The attribute request
-                        // below always asks only for page 1, so only the first 100 attributes
-                        // can be matched.
+                        // below asks for page 1, on which the shop lists every attribute.
                         page = 1;
                         // Categories are loaded in full once, so each product_type can be matched
                         // to a store category id by exact name.
@@ -126,15 +124,15 @@ namespace Woocommerce_Valvirel_Integration
                                 progressBarOverall.Value = 0;
                                 progressBarOverall.Step = 1;
 
-                                // short_description comes from ONLINE_FULL_DESC and description
-                                // comes from ONLINE_SHORT_DESC, so the two fields cross over. A
-                                // NULL in any of these columns makes the cast throw.
+                                // short_description comes from ONLINE_SHORT_DESC and description
+                                // from ONLINE_FULL_DESC. A NULL in any of these columns makes the
+                                // cast throw.
                                 Product prod = new Product 
                                 {
                                     sku = (string)rdrproducts["sku"],
                                     name = (string)rdrproducts["ONLINE_NAME"],
-                                    short_description = (string)rdrproducts["ONLINE_FULL_DESC"],
-                                    description = (string)rdrproducts["ONLINE_SHORT_DESC"],
+                                    short_description = (string)rdrproducts["ONLINE_SHORT_DESC"],
+                                    description = (string)rdrproducts["ONLINE_FULL_DESC"],
                                     price = Convert.ToDecimal((double)rdrproducts["PRICE"]),
                                     regular_price = Convert.ToDecimal((double)rdrproducts["PRICE"])
                                 };
@@ -269,8 +267,8 @@ namespace Woocommerce_Valvirel_Integration
 
                                 // The stock is rounded with Convert.ToInt32, which rounds halves
                                 // to even. For example, 2.5 becomes 2 and 0.4 becomes 0, and both
-                                // are then sent as quantity 0. in_stock is true in both branches,
-                                // and manage_stock is set later.
+                                // are then sent as quantity 0 and out of stock. manage_stock is set
+                                // later.
                                 if (Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]) > 0)
                                 {
                                     prod.stock_quantity = Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]);
@@ -279,7 +277,7 @@ namespace Woocommerce_Valvirel_Integration
                                 else
                                 {
                                     prod.stock_quantity = 0;
-                                    prod.in_stock = true;
+                                    prod.in_stock = false;
                                 }
 
                                 // The weight is only sent when it rounds to a non-zero whole
@@ -361,9 +359,8 @@ namespace Woocommerce_Valvirel_Integration
 
                                                 // This takes the images of the store product whose
                                                 // sku equals the picture's PLU. If no such product
-                                                // exists, the list is empty. The list built on the
-                                                // line above is discarded.
-                                                newImageList = products.Find(c => c.sku == (string)rdrpic["PLU"])?.images ?? new List<ProductImage>();
+                                                // exists, the list built on the line above stays.
+                                                newImageList = products.Find(c => c.sku == (string)rdrpic["PLU"])?.images ?? newImageList;
 
                                                 int? imageId;
 
@@ -372,8 +369,9 @@ namespace Woocommerce_Valvirel_Integration
                                                 try
                                                 {
                                                     // prod.id is never assigned before this point, so it
-                                                    // is null. The branch runs only when a store image
-                                                    // also has a null id.
+                                                    // is null. The branch runs for a product new to the
+                                                    // store, whose list is the one built above; the
+                                                    // images of a store product stay as they are.
                                                     if (newImageList.Any(sr => sr.id == prod.id))
                                                     {
                                                         if (newImageList.Exists(c => c.alt == (string)rdrpic["PLU"]))
@@ -446,9 +444,8 @@ namespace Woocommerce_Valvirel_Integration
                                 {
                                     // The category is matched on product_type by exact name. With
                                     // no match, or if any error occurs, the product goes to
-                                    // "Uncategorised". The fallback throws if that category does
-                                    // not exist, and in the catch block nothing handles that
-                                    // second throw.
+                                    // "Uncategorised". If that category does not exist either, the
+                                    // product is sent with no category.
                                     if (categories.Exists(c => c.name == (string)rdrproducts["product_type"]))
                                     {
                                         int cat = categories.Find(c => c.name == (string)rdrproducts["product_type"]).id.Value;
@@ -472,9 +469,10 @@ namespace Woocommerce_Valvirel_Integration
                                 }
                                 catch (Exception e4)
                                 {
-                                    int cat = categories.Find(c => c.name == "Uncategorised").id.Value;
+                                    int? cat = categories.Find(c => c.name == "Uncategorised")?.id;
 
-                                    prod.categories = new System.Collections.Generic.List<WooCommerceNET.WooCommerce.v2.ProductCategoryLine>() { new WooCommerceNET.WooCommerce.v2.ProductCategoryLine { id = cat } };
+                                    if (cat != null)
+                                        prod.categories = new System.Collections.Generic.List<WooCommerceNET.WooCommerce.v2.ProductCategoryLine>() { new WooCommerceNET.WooCommerce.v2.ProductCategoryLine { id = cat } };
 
 
                                     // prod.id is still unset here, so the message shows an empty
@@ -527,15 +525,10 @@ namespace Woocommerce_Valvirel_Integration
                                         OutToLog("There was an exception : " + ex.Message.ToString());
                                     }
 
-                                    // Price, promo price, flag and stock are put into the SQL as
-                                    // text with the current culture. A culture that uses a decimal
-                                    // comma breaks the values list.
+                                    // Price, promo price, flag and stock go in as parameters, so the
+                                    // culture's decimal separator does not matter.
                                     sql = "Insert into WOO_COMMERCE_LOG(PLU, DateTime, SellingPrice, PromoPrice, OnPromo, SOH) "
-                                        + "values(@plu, getdate(), "
-                                        + Convert.ToString((double)rdrproducts["PRICE"]) + ", "
-                                        + Convert.ToDecimal((double)rdrproducts["PROMOPRICE"]) + ", "
-                                        + Convert.ToString((int)rdrproducts["PROMOTION"]) + ", "
-                                        + Convert.ToString((double)rdrproducts["StockOnHandUnits"])+ ")";
+                                        + "values(@plu, getdate(), @SellingPrice, @PromoPrice, @OnPromo, @SOH)";
 
                                     // The log insert uses its own connection, because cnn still
                                     // has the product reader open.
@@ -543,6 +536,10 @@ namespace Woocommerce_Valvirel_Integration
                                     using (SqlCommand cmd2 = new SqlCommand(sql, cnn2))
                                     {
                                         cmd2.Parameters.AddWithValue("@plu", (string)rdrproducts["sku"]);
+                                        cmd2.Parameters.AddWithValue("@SellingPrice", (double)rdrproducts["PRICE"]);
+                                        cmd2.Parameters.AddWithValue("@PromoPrice", Convert.ToDecimal((double)rdrproducts["PROMOPRICE"]));
+                                        cmd2.Parameters.AddWithValue("@OnPromo", (int)rdrproducts["PROMOTION"]);
+                                        cmd2.Parameters.AddWithValue("@SOH", (double)rdrproducts["StockOnHandUnits"]);
                                         cmd2.ExecuteNonQuery();
                                     }
 
@@ -587,7 +584,7 @@ namespace Woocommerce_Valvirel_Integration
                                 else
                                 {
                                     prod.stock_quantity = 0;
-                                    prod.in_stock = true;
+                                    prod.in_stock = false;
                                 }
 
                                 if (Convert.ToInt32((decimal)rdrproducts["Weight"]) != 0)
@@ -663,11 +660,11 @@ namespace Woocommerce_Valvirel_Integration
 
                                             int? existing_imgid = exist_item.image.id;
 
-                                            // This compares the stored src with the bare file name
-                                            // and extension, so it only matches when the store
-                                            // keeps that exact short value. Otherwise a new image
-                                            // entry without an id is sent.
-                                            if (image_list.Exists(c => c.image.src == (string)rdrpic["FileName"] + (string)rdrpic["EXT"]))
+                                            // This compares the stored src with the upload URL of
+                                            // this picture, so a picture sent before keeps its
+                                            // image id. Otherwise a new image entry without an id
+                                            // is sent.
+                                            if (image_list.Exists(c => c.image.src == System.Convert.ToString(uploadpath) + (string)rdrpic["FileName"] + (string)rdrpic["EXT"]))
                                             {
                                                 prod.image = new WooCommerceNET.WooCommerce.v2.VariationImage() { id = existing_imgid, src = System.Convert.ToString(uploadpath) + (string)rdrpic["FileName"] + (string)rdrpic["EXT"], alt = (string)rdrpic["PLU"], name = (string)rdrproducts["ONLINE_NAME"], date_modified = DateTime.Now, date_modified_gmt = DateTime.UtcNow };
                                             }
@@ -716,16 +713,16 @@ namespace Woocommerce_Valvirel_Integration
 
 
                                 sql = "Insert into WOO_COMMERCE_LOG(PLU, DateTime, SellingPrice, PromoPrice, OnPromo, SOH) "
-                                        + "values(@plu, getdate(), "
-                                        + Convert.ToString((double)rdrproducts["PRICE"]) + ", "
-                                        + Convert.ToDecimal((double)rdrproducts["PROMOPRICE"]) + ", "
-                                        + Convert.ToString((int)rdrproducts["PROMOTION"]) + ", "
-                                        + Convert.ToString((double)rdrproducts["StockOnHandUnits"]) + ")";
+                                        + "values(@plu, getdate(), @SellingPrice, @PromoPrice, @OnPromo, @SOH)";
 
                                 using (SqlConnection cnn2 = SqlConnect())
                                 using (SqlCommand cmd2 = new SqlCommand(sql, cnn2))
                                 {
                                     cmd2.Parameters.AddWithValue("@plu", (string)rdrproducts["sku"]);
+                                    cmd2.Parameters.AddWithValue("@SellingPrice", (double)rdrproducts["PRICE"]);
+                                    cmd2.Parameters.AddWithValue("@PromoPrice", Convert.ToDecimal((double)rdrproducts["PROMOPRICE"]));
+                                    cmd2.Parameters.AddWithValue("@OnPromo", (int)rdrproducts["PROMOTION"]);
+                                    cmd2.Parameters.AddWithValue("@SOH", (double)rdrproducts["StockOnHandUnits"]);
                                     cmd2.ExecuteNonQuery();
                                 }
                             }//Web_itemType variable

@@ -41,25 +41,25 @@ using Newtonsoft.Json.Linq;
             SqlCommand cmd = new SqlCommand();
 
             // Pages of 100 are requested until a page comes back short. A total that is an exact
-            // multiple of 100 costs one extra, empty request. Paging runs outside the try, so its
-            // failures never reach the catch below.
-            while (BProductsToSave)
-            {
-
-                List<WooCommerceNET.WooCommerce.v2.Product> PR = new List<WooCommerceNET.WooCommerce.v2.Product>();
-                PR = await wcObject.Product.GetAll(new Dictionary<string, string>() { { "page", page.ToString() }, { "per_page", 100.ToString() } });
-
-                // The whole catalogue is held in memory so each database row matches by sku
-                // without another request.
-                WP.AddRange(PR);
-                page++;
-                //save reference for next page of products
-                BProductsToSave = PR.Count == 100;
-            }
-
-            // update the stock of all inventory items that we stock on the webserver
+            // multiple of 100 costs one extra, empty request. Paging runs inside the try, so its
+            // failures reach the catch below.
             try
             {
+                while (BProductsToSave)
+                {
+
+                    List<WooCommerceNET.WooCommerce.v2.Product> PR = new List<WooCommerceNET.WooCommerce.v2.Product>();
+                    PR = await wcObject.Product.GetAll(new Dictionary<string, string>() { { "page", page.ToString() }, { "per_page", 100.ToString() } });
+
+                    // The whole catalogue is held in memory so each database row matches by sku
+                    // without another request.
+                    WP.AddRange(PR);
+                    page++;
+                    //save reference for next page of products
+                    BProductsToSave = PR.Count == 100;
+                }
+
+                // update the stock of all inventory items that we stock on the webserver
 
                 //create initial sql server connection
                 conn = new SqlConnection(ConfigurationManager.ConnectionStrings["ValvirelDBAPI.Properties.Settings.BelvatorConnectionString"].ConnectionString);
@@ -77,7 +77,7 @@ using Newtonsoft.Json.Linq;
                 rdrUpdateSOH = cmd.ExecuteReader();
                 while (rdrUpdateSOH.Read())
                 {
-                    string hashtag = (string)(rdrUpdateSOH["hashtag2"]);
+                    string hashtag = rdrUpdateSOH["hashtag2"] as string;
 
                     // Only rows tagged with one of these two hashtag2 values are pushed to the
                     // shop.
@@ -107,6 +107,9 @@ using Newtonsoft.Json.Linq;
 
             catch (Exception e)
             {
+                ErrorLogging(e);
+                OutToLog("Oops : " + e.Message.ToString());
+                return;
             }
             finally
             {
@@ -115,7 +118,7 @@ using Newtonsoft.Json.Linq;
 
             }
 
-            // Set even when updating stopped early.
+            // Set only when every update went through.
             label1.Text = "Sales On Hand updated at : " + DateTime.Now;
 
         }

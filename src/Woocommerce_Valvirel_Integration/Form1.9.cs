@@ -99,8 +99,8 @@ namespace Woocommerce_Valvirel_Integration
                             {
                                 var pp = new Product();
 
-                                // A zero or negative stock total is sent as 0, so -3 units becomes
-                                // a quantity of 0. in_stock is set to true in both branches.
+                                // A zero or negative stock total is sent as 0 and out of stock, so
+                                // -3 units becomes a quantity of 0.
                                 if (Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]) > 0)
                                 {
                                     pp.stock_quantity = Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]);
@@ -109,7 +109,7 @@ namespace Woocommerce_Valvirel_Integration
                                 else
                                 {
                                     pp.stock_quantity = 0;
-                                    pp.in_stock = true;
+                                    pp.in_stock = false;
                                 }
 
                                 pp.date_modified = DateTime.Now;
@@ -182,7 +182,7 @@ namespace Woocommerce_Valvirel_Integration
                                 else
                                 {
                                     pp.stock_quantity = 0;
-                                    pp.in_stock = true;
+                                    pp.in_stock = false;
                                 }
 
                                 // Only the local date_modified is set here. Simple products also

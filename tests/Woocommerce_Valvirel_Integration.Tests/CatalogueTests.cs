@@ -53,6 +53,28 @@ namespace Woocommerce_Valvirel_Integration.Tests
         }
 
         [Fact]
+        public void SyncCategoriesPassesOverWhatItCannotPlaceAndGoesOn()
+        {
+            using (var h = new Harness())
+            {
+                Harness.Sql("insert into STOCK_SUPER_GROUP values (13, 'Trade Benches', NULL, 1, 3)");
+                Harness.Sql("insert into STOCK_GROUP values (104, 'Trade Bench Tops', NULL, 1, 13)");
+                Harness.Sql("insert into STOCK_SUB_CATEGORY values (3, 'Finish & Edge')");
+                Harness.Sql("insert into STOCK_SUB_CATEGORY_DESCRIPTIONS values (3, 'Gloss')");
+                Harness.Shop("products/attributes", "POST", new { name = "SIZE" });
+                Harness.Shop("products/attributes", "POST", new { name = "BRAND" });
+                h.Click("button1");
+
+                Assert.DoesNotContain("Oops", h.Log);
+                var categories = Harness.Shop("products/categories?per_page=100");
+                Assert.DoesNotContain(categories, c => new[] { "Trade Benches", "Trade Bench Tops" }.Contains((string)c["name"]));
+                Assert.Equal((int)Named(categories, "Tapware")["id"], (int)Named(categories, "Mixer Taps")["parent"]);
+                var attributes = Harness.Shop("products/attributes");
+                Assert.Equal("Gloss", (string)Harness.Shop("products/attributes/" + Named(attributes, "Finish &amp; Edge")["id"] + "/terms").Single()["name"]);
+            }
+        }
+
+        [Fact]
         public void GetProductsStoresProductsAndVariations()
         {
             using (var h = new Harness())
@@ -91,12 +113,15 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 Assert.Equal("2000", (string)benchtop["dimensions"]["length"]);
                 Assert.Equal((int)Named(categories, "Laminate Benchtops")["id"], (int)benchtop["categories"][0]["id"]);
                 Assert.Equal("http://127.0.0.1:8086/wp-content/uploads/BT100.png", (string)benchtop["images"][0]["src"]);
+                Assert.Equal("Laminate benchtop", (string)benchtop["short_description"]);
+                Assert.Equal("A 2m laminate benchtop", (string)benchtop["description"]);
                 Assert.True(File.Exists(Path.Combine(Harness.Uploads, "BT100.png")));
 
                 var tap = Harness.Product("TAP200");
                 Assert.True((bool)tap["on_sale"]);
                 Assert.Equal(80.5m, (decimal)tap["sale_price"]);
                 Assert.Equal(0, (int)tap["stock_quantity"]);
+                Assert.False((bool)tap["in_stock"]);
 
                 Assert.Equal((int)Named(categories, "Uncategorised")["id"], (int)Harness.Product("ACC400")["categories"][0]["id"]);
                 foreach (string sku in new[] { "OLD500", "OFF600", "SP700" })
@@ -116,8 +141,11 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 Assert.Equal("Grey", string.Join(",", Named(vanity["attributes"], "Colour")["options"]));
                 Assert.Equal("Small", string.Join(",", Named(vanity["attributes"], "Size")["options"]));
 
+                // A shop without the fallback category: items of unmatched groups go without one.
+                Harness.Shop("products/categories/" + Named(categories, "Uncategorised")["id"], "PUT", new { name = "Uncategorized" });
                 int products = Harness.Shop("products?per_page=100").Count();
                 h.Click("btnAddProducts");
+                Assert.DoesNotContain("There was an exception : {", h.Log);
                 Assert.Equal(products, Harness.Shop("products?per_page=100").Count());
                 Assert.Equal(2, Harness.Shop("products/" + matrix["id"] + "/variations?per_page=100").Count());
             }

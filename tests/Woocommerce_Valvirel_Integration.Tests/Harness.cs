@@ -77,10 +77,13 @@ namespace Woocommerce_Valvirel_Integration.Tests
             var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
             using (var process = Process.Start(info))
             {
-                string output = process.StandardOutput.ReadToEnd();
+                var output = process.StandardOutput.ReadToEndAsync();
                 if (!process.WaitForExit(timeout))
+                {
+                    process.Kill();
                     throw new TimeoutException(file + " " + arguments);
-                return output;
+                }
+                return output.Result;
             }
         }
 

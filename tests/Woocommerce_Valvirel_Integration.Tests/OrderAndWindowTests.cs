@@ -54,6 +54,31 @@ namespace Woocommerce_Valvirel_Integration.Tests
         }
 
         [Fact]
+        public void GetOrdersTakesEveryPageOfProcessingOrdersOnce()
+        {
+            using (var h = new Harness())
+            {
+                int first = NewOrder("processing");
+                for (int i = 1; i < 100; i++)
+                    NewOrder("processing");
+                h.Click("btnGetOrders");
+                Assert.Contains("All orders sync'd successfully...", h.Log);
+                Assert.Equal(100, (int)Harness.Scalar("select count(*) from SHOPIFY_ORDERS"));
+                Assert.Equal(200, (int)Harness.Scalar("select count(*) from SHOPIFY_ORDER_LINE_ITEMS"));
+
+                Harness.Sql("insert into INVOICE_MASTER (INVOICE_NO, DATETIME, REFUND_INVOICE, SALES_PERSON, TENDERED) values ('INV3', getdate(), 'SO" + first + "', 'Kim', 3)");
+                h.Click("btnGetOrders");
+                Assert.Equal("completed", (string)Harness.Shop("orders/" + first)["status"]);
+                Assert.DoesNotContain("Oops", h.Log);
+
+                // A shop that refuses the key: the error is shown, not a success.
+                h.OnUi(() => h.Control<TextBox>("tbCK").Text = "ck_wrong");
+                h.Click("btnGetOrders");
+                Assert.EndsWith("Oops : Sorry, you cannot list resources.\n\nProcess complete...", h.Log.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
         public void SettingsShowsTheAppSettingsAndSavesAChangedValue()
         {
             using (var h = new Harness())
@@ -95,16 +120,22 @@ namespace Woocommerce_Valvirel_Integration.Tests
         }
 
         [Fact]
-        public void CommandLineRunsGetProductsOrTheAttributeSyncAndExits()
+        public void CommandLineRunsGetProductsPricesTheAttributeSyncOrSyncProductsAndExits()
         {
             Harness.Reset();
-            Harness.Shop("products", "POST", new { name = "Widget", sku = "G2" });
+            Harness.Shop("products", "POST", new { name = "Benchtop", sku = "BT100", regular_price = "1.00" });
             Harness.Run("mono", "Woocommerce_Valvirel_Integration.exe updateallproducts", 60000);
-            Assert.Equal("G2", Harness.Scalar("select sku from SHOPIFY_PRODUCTS"));
+            Assert.Equal("BT100", Harness.Scalar("select sku from SHOPIFY_PRODUCTS"));
+
+            Harness.Run("mono", "Woocommerce_Valvirel_Integration.exe updateprices", 60000);
+            Assert.Equal(199m, (decimal)Harness.Product("BT100")["regular_price"]);
 
             Harness.Run("mono", "Woocommerce_Valvirel_Integration.exe updatecategories", 60000);
             Assert.Equal("Colour,Size", string.Join(",", Harness.Shop("products/attributes?per_page=100").Select(a => (string)a["name"])));
             Assert.Single(Harness.Shop("products/categories?per_page=100"));
+
+            Harness.Run("mono", "Woocommerce_Valvirel_Integration.exe updateproducts", 60000);
+            Assert.Equal(89m, (decimal)Harness.Product("TAP200")["regular_price"]);
         }
     }
 }
