@@ -249,6 +249,7 @@ namespace Woocommerce_Valvirel_Integration
                      'Brand' as parent from STOCK_BRAND
                     where DESCRIPTION not in ('ALL','None')";
 
+            using (SqlConn)
             using (SqlCommand cmd = new SqlCommand(sql, SqlConn))
             using (SqlDataReader rdr = cmd.ExecuteReader())
             {
@@ -346,6 +347,8 @@ namespace Woocommerce_Valvirel_Integration
             //Using our parent attribute table
             sql = "select lower(replace(replace(replace(replace(Description,' ','<>'),'><',''),'<>',' '), ' ', '-')) attribute_name,  replace(DESCRIPTION,'&','&amp;') attribute_label from STOCK_SUB_CATEGORY";
 
+            using (SqlConn)
+            using (SqlConn1)
             using (SqlCommand cmd = new SqlCommand(sql, SqlConn))
             using (SqlDataReader rdr = cmd.ExecuteReader())
             {

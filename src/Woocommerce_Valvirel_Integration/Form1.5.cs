@@ -269,7 +269,7 @@ namespace Woocommerce_Valvirel_Integration
                                 base64String = System.Convert.ToBase64String((byte[])SqlRdr["PICTURE"]);
 
                                 //Convert Base64 to Image
-                                Base64ToImage().Save(path + (string)SqlRdr["PLU"] + (string)SqlRdr["EXT"]);
+                                using (Image picture = Base64ToImage()) picture.Save(path + (string)SqlRdr["PLU"] + (string)SqlRdr["EXT"]);
                                 // Shows the file just saved in the preview box; the same file path
                                 // is then handed to the FTP upload.
                                 pictureBox2.ImageLocation = path + (string)SqlRdr["PLU"] + (string)SqlRdr["EXT"];
@@ -344,6 +344,7 @@ namespace Woocommerce_Valvirel_Integration
                         // with the next picture.
                         ErrorLogging(ex);
                         OutToLog("FTP Upload Error : " + ex.Message);
+                        fs.Close();
                     }
                 }
         }
