@@ -565,12 +565,13 @@ namespace Woocommerce_Valvirel_Integration
                                     // stay aligned.
                                     for (int i = 1; i < 3; i++)
                                     {
-                                        rdrattrib1.Read();
+                                        bool hasRow = rdrattrib1.Read();
 
                                         // A NULL category leaves that attribute off, but its row
                                         // has still been read, so the next index pairs with the
-                                        // next attribute row.
-                                        if (rdrattrib["category_" + i.ToString()] != DBNull.Value)
+                                        // next attribute row. A parent with fewer attribute rows
+                                        // than categories leaves the rest off.
+                                        if (hasRow && rdrattrib["category_" + i.ToString()] != DBNull.Value)
                                         {
                                             VariationAttribute variant = new VariationAttribute();
 

@@ -47,6 +47,7 @@ namespace Woocommerce_Valvirel_Integration
                     }
                 }
             }
+            SqlConn.Dispose();
 
             //Clear richtextbox.
             CommentsLog.Clear();
@@ -196,6 +197,7 @@ namespace Woocommerce_Valvirel_Integration
                 catch (Exception ex)
                 {
                     OutToLog("Oops : " + ex.Message);
+                    Environment.Exit(1);
                 }
                 Environment.Exit(0);
             }

@@ -35,7 +35,7 @@ namespace Woocommerce_TelreVan
             // space, so runs of spaces collapse to one before they become hyphens. For example
             // "Hand  Tools" becomes "Hand<><>Tools", then "Hand<>Tools", then "Hand Tools", and
             // finally "hand-tools".
-            sql = @"select isnull(ONLINE_DESCRIPTION, Description) as category, lower(replace(replace(replace(replace(isnull(ONLINE_DESCRIPTION, Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug 
+            sql = @"select isnull(Replace(ONLINE_DESCRIPTION,'&','&amp;'), Replace(Description,'&','&amp;')) as category, lower(replace(replace(replace(replace(isnull(ONLINE_DESCRIPTION, Description),' ','<>'),'><',''),'<>',' '), ' ', '-')) slug 
                         from STOCK_DEPARTMENT WITH (NOLOCK)
                         where PUBLISHED_ONLINE = 1";
 

@@ -210,30 +210,31 @@ namespace Woocommerce_TelreVan
                             {
                                 ord.customer_note = "Sales Order " + (string)(rdr1["REFUND_INVOICE"]) + " invoiced : " + (string)(rdr1["INVOICE_NO"]);
                                 label5.Text = "Progress: Sales Order " + (string)(rdr1["REFUND_INVOICE"]) + " invoiced : " + (string)(rdr1["INVOICE_NO"]);
-                                // POSTED is always written as 1. Logging here keeps this invoice
-                                // out of the query above on later runs.
-                                sql = "INSERT INTO SHOPIFY_ORDERS_LOG (INVOICE_NO, DATETIME, POSTED) values (@p0,@p1," + (1) + ")";
-                                SqlCommand cmd5 = new SqlCommand(sql, SqlConn1);
-                                AddTextParameters(cmd5, (string)(rdr1["INVOICE_NO"]), rdr1["DATETIME"]);
-                                cmd5.ExecuteNonQuery();
 
                                 ord.status = "completed";
-                                // The order is marked completed only after its invoice has been
-                                // logged.
                                 label5.Text = "Progress: Order Status set to completed for : " + orderid + "...";
                             }
                         }
 
                         try
                         {
-                            // Failed store updates are silently ignored, so the log may already
-                            // hold an invoice whose order was never updated.
+                            // A failed store update is logged, and its invoice is left out of the
+                            // log so that the next run tries it again.
                             await wc.Order.Update((int)orderid, ord);
                             OutToLog("Updating Order id " + orderid + "...");
+                            if (ord.status == "completed")
+                            {
+                                // POSTED is always written as 1. Logging here keeps this invoice
+                                // out of the query above on later runs.
+                                sql = "INSERT INTO SHOPIFY_ORDERS_LOG (INVOICE_NO, DATETIME, POSTED) values (@p0,@p1," + (1) + ")";
+                                SqlCommand cmd5 = new SqlCommand(sql, SqlConn1);
+                                AddTextParameters(cmd5, (string)(rdr1["INVOICE_NO"]), rdr1["DATETIME"]);
+                                cmd5.ExecuteNonQuery();
+                            }
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
-
+                            OutToLog("Oops : " + e.Message.ToString());
                         }
                     }
                 }

@@ -80,7 +80,7 @@ namespace Woocommerce_TelreVan
                        where STORE_ID in (select STORE_ID from STORES WITH (NOLOCK) WHERE ISNULL(ONLINE_SOH,0) = 1)
                        and isnull(OBSOLETE,0) = 0
                        and case when (STOCK_GROUP.PUBLISHED_ONLINE = 0 or STOCK_SUPER_GROUP.PUBLISHED_ONLINE = 0 or STOCK_DEPARTMENT.PUBLISHED_ONLINE = 0) then 0 else 1 end = 1
-					   or isnull(STOCK_MASTER.[ONLINE_STORE],0) = 1
+					   and isnull(STOCK_MASTER.[ONLINE_STORE],0) = 1
 
                        group by
                        Item_Type,
@@ -404,7 +404,7 @@ namespace Woocommerce_TelreVan
                        where STORE_ID in (select STORE_ID from STORES WITH (NOLOCK) WHERE ISNULL(ONLINE_SOH,0) = 1)
                        and isnull(OBSOLETE,0) = 0
                        and case when (STOCK_GROUP.PUBLISHED_ONLINE = 0 or STOCK_SUPER_GROUP.PUBLISHED_ONLINE = 0 or STOCK_DEPARTMENT.PUBLISHED_ONLINE = 0) then 0 else 1 end = 1
-					   or isnull(STOCK_MASTER.[ONLINE_STORE],0) = 1
+					   and isnull(STOCK_MASTER.[ONLINE_STORE],0) = 1
 
                        and z.id is null
 
@@ -541,12 +541,12 @@ namespace Woocommerce_TelreVan
                                 // The comparison is exact and case-sensitive, so the shop category
                                 // name must be stored in that form. Only the categories returned
                                 // by the single request above are searched. The matching
-                                // category's id is put into tags, and with no match tags stay
-                                // unset.
+                                // category's id is put into categories, and with no match
+                                // categories stay unset.
                                 if (cat.Exists(pc => pc.name == (string)rdr["product_type"]))
                             {
                                 var tagId = cat.Find(c => c.name == (string)rdr["product_type"]).id.Value;
-                                pro.tags = new List<ProductTag> { new ProductTag { id = tagId } };
+                                pro.categories = new List<ProductCategoryLine> { new ProductCategoryLine { id = tagId } };
                             }
 
                             pro.sku = rdr["sku"] as string;
@@ -596,7 +596,7 @@ namespace Woocommerce_TelreVan
                                 cmdL.ExecuteNonQuery();
                             }
                             
-                            progressBarOverall.Value = progressBarOverall.Value + 10;
+                            progressBarOverall.PerformStep();
 
                         }
                         else
@@ -669,7 +669,7 @@ namespace Woocommerce_TelreVan
                 {
 
                     sql =
-                        "Select count(sku) from stock_master s WITH (NOLOCK) left join stock_group c WITH (NOLOCK) on s.stock_group = c.rowid where (Select top 1 eomonth(Date_Adjusted) from STOCK_TRANSACTIONS WITH (NOLOCK) Where Plu = S.Plu) = '24 dec 2020'";
+                        "Select count(sku) from stock_master s WITH (NOLOCK) left join stock_group c WITH (NOLOCK) on s.stock_group = c.rowid where (Select top 1 eomonth(Date_Adjusted) from STOCK_TRANSACTIONS WITH (NOLOCK) Where Plu = S.Plu order by Date_Adjusted desc) = convert(date, getdate()) or isnull((Select max(last_edit) from WSYS_ROWID_TRACKER WITH (NOLOCK) where tbl_id = ROWContents.TABLE_ID and CONTENTROWID = ROWContents.ROW_ID),'1970-01-01') >= convert(date,getdate()-2)";
 
 
 

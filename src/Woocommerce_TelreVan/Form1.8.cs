@@ -285,9 +285,8 @@ namespace Woocommerce_Valvirel_Integration
 									prod.stock_quantity = new int?(Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]));
 									prod.in_stock = new bool?(true);
 								}
-								// Convert.ToInt32 rounds, so a weight under 0.5, such as 0.3,
-								// counts as zero here and no weight is sent.
-								if (Convert.ToInt32((decimal)rdrproducts["Weight"]) != 0)
+								// Any weight that is not zero, such as 0.3, is sent.
+								if (Convert.ToDecimal((decimal)rdrproducts["Weight"]) != 0)
 								{
 									prod.weight = new decimal?(Convert.ToDecimal((decimal)rdrproducts["Weight"]));
 								}
@@ -358,12 +357,12 @@ namespace Woocommerce_Valvirel_Integration
 													}
 													else
 													{
-														// Every new image reuses the id of the existing
-														// image whose name matches the product name, and
-														// there is one entry per existing image; when no
-														// name matches, the id is left empty.
+														// The new image reuses the id of the existing
+														// image whose name matches the product name, one
+														// entry a picture row while the product has an
+														// image; when no name matches, the id is left empty.
 														imgid = impimage.Find((ProductImage i) => i.name == existingprod.name)?.id;
-														foreach (ProductImage image in impimage)
+														if (impimage.Count > 0)
 														{
 															images.Add(new ProductImage
 															{
@@ -513,10 +512,8 @@ namespace Woocommerce_Valvirel_Integration
 									catch (Exception ex)
 									{
 										Exception exc = ex;
-										// The exception message is parsed as JSON for the log, so
-										// a message that is not JSON throws again inside this
-										// catch.
-										OutToLog("There was an exception : " + JsonConvert.DeserializeObject(exc.Message.ToString()));
+										// The exception message is logged as it is, JSON or not.
+										OutToLog("There was an exception : " + exc.Message.ToString());
 									}
 								}
 							}
@@ -552,7 +549,7 @@ namespace Woocommerce_Valvirel_Integration
 									prod.stock_quantity = new int?(Convert.ToInt32((double)rdrproducts["StockOnHandUnits"]));
 									prod.in_stock = new bool?(true);
 								}
-								if (Convert.ToInt32((decimal)rdrproducts["Weight"]) != 0)
+								if (Convert.ToDecimal((decimal)rdrproducts["Weight"]) != 0)
 								{
 									prod.weight = new decimal?(Convert.ToDecimal((decimal)rdrproducts["Weight"]));
 								}
@@ -595,11 +592,11 @@ namespace Woocommerce_Valvirel_Integration
 											}
 											List<Variation> lstVariations = new List<Variation>();
 											// The parent's variations are fetched once for every
-											// picture; if no variation has this SKU, prodVariation
-											// is null and reading .image throws.
+											// picture; if no variation has this SKU, the image goes
+											// without an id.
 											lstVariations = await wooCommerce.Product.Variations.GetAll(rdrproducts["ParentID"], null);
 											Variation prodVariation = lstVariations.Find((Variation v) => v.sku == prod.sku);
-											int? id = prodVariation.image.id;
+											int? id = prodVariation?.image.id;
 											prod.image = new VariationImage
 											{
 												id = id,

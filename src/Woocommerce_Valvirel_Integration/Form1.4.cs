@@ -275,25 +275,30 @@ namespace Woocommerce_Valvirel_Integration
                                 {
                                     ord.customer_note = "Sales Order " + (string)rdr1["REFUND_INVOICE"] + " invoiced : " + (string)rdr1["INVOICE_NO"];
                                     label5.Text = "Progress: Sales Order " + (string)rdr1["REFUND_INVOICE"] + " invoiced : " + (string)rdr1["INVOICE_NO"];
-                                    // POSTED is written as the literal 1. Logging the invoice here
-                                    // is what keeps it out of the query on later runs.
-                                    sql = "INSERT INTO SHOPIFY_ORDERS_LOG (INVOICE_NO, DATETIME, POSTED) values (@p0,@p1," + 1 + ")";
-                                    SqlCommand cmd5 = new SqlCommand(sql, SqlConn1);
-                                    AddSqlValues(cmd5, (string)rdr1["INVOICE_NO"], rdr1["DATETIME"]);
-                                    cmd5.ExecuteNonQuery();
                                     ord.status = "completed";
                                     label5.Text = "Progress: Order Status set to completed for : " + orderid.Value + "...";
                                 }
                             }
                             try
                             {
-                                // Errors from the shop update are ignored, and the next invoice
+                                // Errors from the shop update are logged, and the next invoice
                                 // row is processed.
                                 await wc.Order.Update(orderid.Value, ord, null);
                                 OutToLog("Updating Order id " + orderid.ToString() + "...");
+                                if (ord.status == "completed")
+                                {
+                                    // POSTED is written as the literal 1. Logging the invoice once
+                                    // its order is completed keeps it out of the query on later
+                                    // runs; an invoice whose update failed is tried again.
+                                    sql = "INSERT INTO SHOPIFY_ORDERS_LOG (INVOICE_NO, DATETIME, POSTED) values (@p0,@p1," + 1 + ")";
+                                    SqlCommand cmd5 = new SqlCommand(sql, SqlConn1);
+                                    AddSqlValues(cmd5, (string)rdr1["INVOICE_NO"], rdr1["DATETIME"]);
+                                    cmd5.ExecuteNonQuery();
+                                }
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                OutToLog("Oops : " + ex.Message.ToString());
                             }
                         }
                     }

@@ -280,10 +280,9 @@ namespace Woocommerce_Valvirel_Integration
                                     prod.in_stock = false;
                                 }
 
-                                // The weight is only sent when it rounds to a non-zero whole
-                                // number. For example, 0.4 rounds to 0 and is left out, while 0.6
-                                // rounds to 1 and is sent as 0.6.
-                                if (Convert.ToInt32((decimal)rdrproducts["Weight"]) != 0)
+                                // The weight is only sent when it is not zero, so 0.4 is sent as
+                                // 0.4.
+                                if (Convert.ToDecimal((decimal)rdrproducts["Weight"]) != 0)
                                 {
                                     prod.weight = Convert.ToDecimal((decimal)rdrproducts["Weight"]);
                                 }
@@ -587,7 +586,7 @@ namespace Woocommerce_Valvirel_Integration
                                     prod.in_stock = false;
                                 }
 
-                                if (Convert.ToInt32((decimal)rdrproducts["Weight"]) != 0)
+                                if (Convert.ToDecimal((decimal)rdrproducts["Weight"]) != 0)
                                 {
                                     prod.weight = Convert.ToDecimal((decimal)rdrproducts["Weight"]);
                                 }

@@ -98,8 +98,11 @@ namespace Woocommerce_Valvirel_Integration.Tests
             {
                 Harness.Shop("products", "POST", new { name = "Already there", sku = "EXISTING" });
                 Harness.Sql("insert into STOCK_MASTER (PLU, SKU, BARCODE, DESCRIPTION, ITEM_TYPE, PARENT_PLU, MATRIX_ITEM, CATEGORY_1, CATEGORY_2, STOCK_GROUP, OBSOLETE, PROMOTION, ACTIVE_PRICE, ONLINE_STORE) values " +
-                    "('MX800', 'MX800', '9400001000010', 'Vanity matrix', 12, NULL, 1, NULL, NULL, 100, 0, 0, 400, 1), ('MX800-GS', 'MX800-GS', '9400001000011', 'Vanity grey small', 13, 'MX800', 1, 'Grey', 'Small', 100, 0, 0, 400, 1)");
-                Harness.Sql("insert into STOCK_CONSOLIDATION_MTD values ('MX800', 1, 0), ('MX800-GS', 1, 1)");
+                    "('MX800', 'MX800', '9400001000010', 'Vanity matrix', 12, NULL, 1, NULL, NULL, 100, 0, 0, 400, 1), ('MX800-GS', 'MX800-GS', '9400001000011', 'Vanity grey small', 13, 'MX800', 1, 'Grey', 'Small', 100, 0, 0, 400, 1), " +
+                    "('MX900', 'MX900', '9400001000020', 'Basin matrix', 12, NULL, 2, NULL, NULL, 100, 0, 0, 150, 1), ('MX900-G', 'MX900-G', '9400001000021', 'Basin grey', 13, 'MX900', 2, 'Grey', 'Small', 100, 0, 0, 150, 1)");
+                Harness.Sql("insert into STOCK_CONSOLIDATION_MTD values ('MX800', 1, 0), ('MX800-GS', 1, 1), ('MX900', 1, 0), ('MX900-G', 1, 3)");
+                Harness.Sql("insert into STOCK_CATEGORY values (2, 'Colour matrix')");
+                Harness.Sql("insert into STOCK_CATEGORY_LINK values (2, 1, 1)");
                 h.Click("button1");
                 h.Click("btnAddProducts");
                 var categories = Harness.Shop("products/categories?per_page=100");
@@ -140,6 +143,9 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 var vanity = Harness.Product("MX800");
                 Assert.Equal("Grey", string.Join(",", Named(vanity["attributes"], "Colour")["options"]));
                 Assert.Equal("Small", string.Join(",", Named(vanity["attributes"], "Size")["options"]));
+                // A matrix with one attribute: a variant's second category is left off.
+                var basin = Harness.Shop("products/" + Harness.Product("MX900")["id"] + "/variations?per_page=100").Single();
+                Assert.Equal("MX900-G:Grey", basin["sku"] + ":" + string.Join(",", basin["attributes"].Select(a => (string)a["option"])));
 
                 // A shop without the fallback category: items of unmatched groups go without one.
                 Harness.Shop("products/categories/" + Named(categories, "Uncategorised")["id"], "PUT", new { name = "Uncategorized" });

@@ -71,7 +71,7 @@ namespace Woocommerce_Valvirel_Integration.Tests
             using (var h = Synced())
             {
                 h.Click("button2");
-                Harness.Sql("update STOCK_MASTER set ACTIVE_PRICE = 95 where PLU = 'TAP200'");
+                Harness.Sql("update STOCK_MASTER set ACTIVE_PRICE = 95, ONLINE_WEIGHT = 0.3 where PLU = 'TAP200'");
                 Harness.Sql("update STOCK_MASTER set ACTIVE_PRICE = 205 where PLU = 'BT100'");
                 Harness.Sql("update STOCK_MASTER set ACTIVE_PRICE = 330, LAST_STOCK_TAKE = '2026-07-01' where PLU = 'MX300-WS'");
                 var picker = h.Control<DateTimePicker>("dtDateLastSync");
@@ -79,6 +79,7 @@ namespace Woocommerce_Valvirel_Integration.Tests
                 h.Click("btnUpdateAllProducts");
 
                 Assert.Equal(95m, (decimal)Harness.Product("TAP200")["regular_price"]);
+                Assert.Equal(0.3m, (decimal)Harness.Product("TAP200")["weight"]);
                 Assert.Equal(199m, (decimal)Harness.Product("BT100")["regular_price"]);
                 Assert.Equal(330m, (decimal)Variation("MX300", "MX300-WS")["regular_price"]);
                 Assert.Equal(2, (int)Harness.Scalar("select count(*) from WOO_COMMERCE_LOG"));
