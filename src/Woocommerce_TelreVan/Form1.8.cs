@@ -8,7 +8,6 @@ using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using WooCommerceNET;
 using WooCommerceNET.WooCommerce.v2;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Woocommerce_Valvirel_Integration
