@@ -19,7 +19,7 @@ namespace Woocommerce_Valvirel_Integration
 		/// store product and category, then walks the stock query row by row, pushing a product
 		/// when WooItemType is 1 and a variation otherwise, and writes one log row per item.
 		/// </summary>
-		private async void ButtonAddToCartAdd_Click()
+		private async void SyncAllProducts()
 		{
 			MyRestAPI myRestAPI = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
 			WCObject wooCommerce = new WCObject(myRestAPI);
