@@ -136,8 +136,7 @@ namespace Woocommerce_Valvirel_Integration
                         progressBarItemStepping.Value = 0;
                         progressBarItemStepping.Step = 1;
                         orders.AddRange(getOrders);
-                        int num = pageNumber;
-                        pageNumber = num + 1;
+                        pageNumber++;
                         OutToLog("Retrieving processing orders " + pageNumber.ToString() + "...");
                         label5.Text = "Progress: Retrieving processing orders " + pageNumber.ToString() + "...";
                         // Both staging tables are emptied before any insert, so they hold only
@@ -163,9 +162,8 @@ namespace Woocommerce_Valvirel_Integration
                                 OutToLog("Getting order no " + order.id + "...");
                                 label5.Text = "Progress: Getting details for order no " + order.id + "...";
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
-                                Exception ex = ex2;
                                 ErrorLogging(ex);
                                 OutToLog("Oops : " + ex.Message.ToString());
                             }
@@ -179,8 +177,7 @@ namespace Woocommerce_Valvirel_Integration
                     }
                     else
                     {
-                        int num = pageNumber;
-                        pageNumber = num + 1;
+                        pageNumber++;
                         OutToLog("Retrieving processing orders " + pageNumber.ToString() + "...");
                         using (SqlConnection SqlConn = SqlConnect())
                         {
@@ -257,8 +254,8 @@ namespace Woocommerce_Valvirel_Integration
                                     new OrderNote
                                     {
                                         note = "Sales Order generated from Valvirel Backoffice : " + (string)rdr1["INVOICE_NO"],
-                                        date_created = new DateTime?((DateTime)rdr1["DATETIME"]),
-                                        customer_note = new bool?(false)
+                                        date_created = (DateTime)rdr1["DATETIME"],
+                                        customer_note = false
                                     }
                                 };
                                 ord.customer_note = "Sales Order generated from Valvirel Backoffice : " + (string)rdr1["INVOICE_NO"];
@@ -320,7 +317,6 @@ namespace Woocommerce_Valvirel_Integration
         /// </summary>
         private async Task getShippingItems(string URL, string CK, string CS, int? id)
         {
-            Exception ex2;
             try {
                 MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
                 WCObject wc = new WCObject(rest);
@@ -363,9 +359,7 @@ namespace Woocommerce_Valvirel_Integration
                                 OutToLog("Saving shipping for order no " + shiplines.id + " method " + shippingitem.method_title + " Total : " + string.Format("{0:#.00}", shippingitem.total));
                                 label5.Text = "Progress: Saving shipping details for order no " + shiplines.id;
                             }
-                            catch (Exception ex1) {
-                                ex2 = ex1;
-                                Exception ex = ex2;
+                            catch (Exception ex) {
                                 ErrorLogging(ex);
                                 OutToLog("Oops : " + ex.Message.ToString());
                             }
@@ -378,9 +372,7 @@ namespace Woocommerce_Valvirel_Integration
                     }
                 }
             }
-            catch (Exception ex3) {
-                ex2 = ex3;
-                Exception ex = ex2;
+            catch (Exception ex) {
                 ErrorLogging(ex);
                 OutToLog("Oops : " + ex.Message.ToString());
             }
@@ -391,7 +383,6 @@ namespace Woocommerce_Valvirel_Integration
         /// </summary>
         private async Task getOrderLineItems(string URL, string CK, string CS, int? parentId)
         {
-            Exception ex2;
             try {
                 MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
                 WCObject wc = new WCObject(rest);
@@ -432,9 +423,7 @@ namespace Woocommerce_Valvirel_Integration
                                 OutToLog("Saving item SKU " + lineitem.sku + " " + lineitem.name + ", qty : " + lineitem.quantity + " Price : " + string.Format("{0:#.00}", lineitem.price) + "...");
                                 label5.Text = "Progress: Saving item SKU " + lineitem.sku + " " + lineitem.name + ", qty : " + lineitem.quantity + " Price : " + string.Format("{0:#.00}", lineitem.price) + "...";
                             }
-                            catch (Exception ex1) {
-                                ex2 = ex1;
-                                Exception ex = ex2;
+                            catch (Exception ex) {
                                 ErrorLogging(ex);
                                 OutToLog("Oops : " + ex.Message.ToString());
                             }
@@ -447,9 +436,7 @@ namespace Woocommerce_Valvirel_Integration
                     }
                 }
             }
-            catch (Exception ex3) {
-                ex2 = ex3;
-                Exception ex = ex2;
+            catch (Exception ex) {
                 ErrorLogging(ex);
                 OutToLog("Oops : " + ex.Message.ToString());
             }
@@ -533,26 +520,14 @@ namespace Woocommerce_Valvirel_Integration
         /// </summary>
         public static void ErrorLogging(Exception ex)
         {
-            string[] esc_filepath = new string[] {
-                "DEBOUT.txt"
-            };
-            if (!File.Exists(esc_filepath[0])) {
+            string filePath = "DEBOUT.txt";
+            if (!File.Exists(filePath)) {
                 // Dispose releases the handle from Create so that AppendText can open the file.
-                File.Create(esc_filepath[0]).Dispose();
+                File.Create(filePath).Dispose();
             }
-            using (StreamWriter streamWriter = File.AppendText(esc_filepath[0])) {
-                streamWriter.WriteLine(string.Concat(new object[]
-                {
-                    DateTime.Now,
-                    " Error Message: ",
-                    ex.Message
-                }));
-                streamWriter.WriteLine(string.Concat(new object[]
-                {
-                    DateTime.Now,
-                    " Stack Trace: ",
-                    ex.StackTrace
-                }));
+            using (StreamWriter streamWriter = File.AppendText(filePath)) {
+                streamWriter.WriteLine(DateTime.Now + " Error Message: " + ex.Message);
+                streamWriter.WriteLine(DateTime.Now + " Stack Trace: " + ex.StackTrace);
             }
         }
     }
