@@ -23,7 +23,7 @@ namespace Woocommerce_Valvirel_Integration
             MyRestAPI rest = new MyRestAPI(URL, CK, CS ,this.AuthorizedHeader, null, null, null);
             WCObject wc = new WCObject(rest);
 
-            int i = 1;
+            int page = 1;
             // The log table is emptied first, so after a run it holds only the rows written during
             // this run.
             sql = "Delete from WOO_COMMERCE_LOG";
@@ -52,26 +52,21 @@ namespace Woocommerce_Valvirel_Integration
                     // log insert below opens its own connection.
                     using (SqlDataReader rdrUpdateSOH = cmdUpdateSOH.ExecuteReader())
                     {
-                        i = 1;
-                        string ii = i.ToString();
 
                         // Products are fetched in pages of 100, starting at page 1, until a page
                         // comes back empty. For example, 250 products take four requests: two full
                         // pages, one page of 50 and one empty page.
-                        var p = await wc.Product.GetAll(new Dictionary<string, string> { { "page", ii }, { "per_page", "100" } });
-                        var prod = p;
+                        var items = await wc.Product.GetAll(new Dictionary<string, string> { { "page", page.ToString() }, { "per_page", "100" } });
 
-                        var prodii = new List<Product>();
+                        var products = new List<Product>();
 
-                        // prodii holds every shop product before any row is processed, so SKU
+                        // products holds every shop product before any row is processed, so SKU
                         // lookups need no further requests.
-                        while (prod.Count > 0)
+                        while (items.Count > 0)
                         {
-                            prodii.AddRange(prod);
-                            i++;
-                            ii = i.ToString();
-                            p = await wc.Product.GetAll(new Dictionary<string, string> { { "page", ii }, { "per_page", "100" } });
-                            prod = p;
+                            products.AddRange(items);
+                            page++;
+                            items = await wc.Product.GetAll(new Dictionary<string, string> { { "page", page.ToString() }, { "per_page", "100" } });
                         }
 
                         // This count sets the maximum of both progress bars. Its filter is
@@ -79,13 +74,12 @@ namespace Woocommerce_Valvirel_Integration
                         sql = "SELECT count(*)\r\n                                FROM STOCK_MASTER WITH (NOLOCK)\r\n                                INNER JOIN SHOPIFY_PRODUCTS z WITH (NOLOCK) ON STOCK_MASTER.PLU = z.SKU\r\n                                WHERE isnull(OBSOLETE, 0) = 0\r\n\t                            AND isnull(STOCK_MASTER.[ONLINE_STORE], 0) = 1";
                         using (SqlCommand cmdItemCount = new SqlCommand(sql, conn))
                         {
-                            var cnt = cmdItemCount.ExecuteScalar();
                             // COUNT(*) returns an int, so the boxed result unboxes directly.
-                            int t = (int)cnt;
-                            progressBarItemStepping.Maximum = t;
+                            int total = (int)cmdItemCount.ExecuteScalar();
+                            progressBarItemStepping.Maximum = total;
                             progressBarItemStepping.Value = 0;
                             progressBarItemStepping.Step = 1;
-                            progressBarOverall.Maximum = t;
+                            progressBarOverall.Maximum = total;
                             progressBarOverall.Value = 0;
                             progressBarOverall.Step = 1;
 
@@ -93,49 +87,45 @@ namespace Woocommerce_Valvirel_Integration
                         while (rdrUpdateSOH.Read())
                         {
                             // WooItemType 1 marks a simple product, whose shop id is found by SKU
-                            // in prodii. Any other value is treated as a variation, addressed by
+                            // in products. Any other value is treated as a variation, addressed by
                             // the id and ParentID stored in SHOPIFY_PRODUCTS.
                             if ((int)rdrUpdateSOH["WooItemType"] == 1)
                             {
-                                var pp = new Product();
+                                var prod = new Product();
 
                                 // A zero or negative stock total is sent as 0 and out of stock, so
                                 // -3 units becomes a quantity of 0.
                                 if (Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]) > 0)
                                 {
-                                    pp.stock_quantity = Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]);
-                                    pp.in_stock = true;
+                                    prod.stock_quantity = Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]);
+                                    prod.in_stock = true;
                                 }
                                 else
                                 {
-                                    pp.stock_quantity = 0;
-                                    pp.in_stock = false;
+                                    prod.stock_quantity = 0;
+                                    prod.in_stock = false;
                                 }
 
-                                pp.date_modified = DateTime.Now;
-                                pp.date_modified_gmt = DateTime.UtcNow;
+                                prod.date_modified = DateTime.Now;
+                                prod.date_modified_gmt = DateTime.UtcNow;
 
                                 // A row whose SKU matches no shop product is skipped entirely. No
                                 // update is sent, no log row is written and only the overall bar
                                 // moves.
-                                if (prodii.Exists(q => q.sku == rdrUpdateSOH["sku"].ToString()))
+                                if (products.Exists(q => q.sku == rdrUpdateSOH["sku"].ToString()))
                                 {
                                     // Find returns the first product with a matching SKU if the
                                     // shop has duplicates.
-                                    int nid = prodii.Find(q => q.sku == rdrUpdateSOH["sku"].ToString()).id.Value;
+                                    int productId = products.Find(q => q.sku == rdrUpdateSOH["sku"].ToString()).id.Value;
 
                                     try
                                     {
-                                        var ProductResult = await wc.Product.Update(Convert.ToInt32(nid), pp);
-
-                                        var pID = ProductResult;
-
-                                        // pp is replaced by the shop's response, so the id and
+                                        // prod is replaced by the shop's response, so the id and
                                         // name shown come from the shop rather than the row.
-                                        pp = pID;
+                                        prod = await wc.Product.Update(productId, prod);
                                         
-                                        label5.Text = "Progress: Updating item..."+ pp.id.ToString() +" "+ pp.name;
-                                        OutToLog("Updating item..." + pp.id.ToString()+" "+ pp.name);
+                                        label5.Text = "Progress: Updating item..."+ prod.id.ToString() +" "+ prod.name;
+                                        OutToLog("Updating item..." + prod.id.ToString()+" "+ prod.name);
                                         // The item bar only advances after a successful update.
                                         progressBarItemStepping.Value++;
                                     }
@@ -152,9 +142,9 @@ namespace Woocommerce_Valvirel_Integration
 
                                     // This uses a fresh connection because conn is still held by
                                     // the open reader.
-                                    using (var connn = SqlConnect())
+                                    using (var conLog = SqlConnect())
                                     {
-                                        using (var cmdInsert = new SqlCommand(sql, connn))
+                                        using (var cmdInsert = new SqlCommand(sql, conLog))
                                         {
                                             cmdInsert.Parameters.AddWithValue("@PLU", (string)rdrUpdateSOH["sku"]);
                                             cmdInsert.Parameters.AddWithValue("@SellingPrice", (double)rdrUpdateSOH["PRICE"]);
@@ -170,31 +160,31 @@ namespace Woocommerce_Valvirel_Integration
                             }
                             else
                             {
-                                // A variation is updated without checking prodii. A stale id or
+                                // A variation is updated without checking products. A stale id or
                                 // ParentID in SHOPIFY_PRODUCTS only surfaces as a caught
                                 // exception.
-                                var pp = new Variation();
+                                var variation = new Variation();
                                 if (Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]) > 0)
                                 {
-                                    pp.stock_quantity = Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]);
-                                    pp.in_stock = true;
+                                    variation.stock_quantity = Convert.ToInt32(rdrUpdateSOH["StockOnHandUnits"]);
+                                    variation.in_stock = true;
                                 }
                                 else
                                 {
-                                    pp.stock_quantity = 0;
-                                    pp.in_stock = false;
+                                    variation.stock_quantity = 0;
+                                    variation.in_stock = false;
                                 }
 
                                 // Only the local date_modified is set here. Simple products also
                                 // set the GMT date.
-                                pp.date_modified = DateTime.Now;
+                                variation.date_modified = DateTime.Now;
 
                                 try
 
                                 {
                                     // Variation updates need both the variation id and its parent
                                     // product id.
-                                    await wc.Product.Variations.Update(Convert.ToInt32(rdrUpdateSOH["id"]), pp, (int)rdrUpdateSOH["ParentID"]);
+                                    await wc.Product.Variations.Update(Convert.ToInt32(rdrUpdateSOH["id"]), variation, (int)rdrUpdateSOH["ParentID"]);
                                     label5.Text = "Progress: Updating item variants for " + (int)rdrUpdateSOH["ParentID"] + " " + (string)rdrUpdateSOH["ONLINE_NAME"];
                                     OutToLog("Updating item variants for " + (int)rdrUpdateSOH["ParentID"] + " " + (string)rdrUpdateSOH["ONLINE_NAME"]);
                                     progressBarItemStepping.Value++;
@@ -210,9 +200,9 @@ namespace Woocommerce_Valvirel_Integration
                                 // the update succeeded.
                                 sql = "Insert into WOO_COMMERCE_LOG (PLU, DateTime, SellingPrice, PromoPrice, OnPromo, SOH) values(@PLU, getdate(), @SellingPrice, @PromoPrice, @OnPromo, @SOH)";
 
-                                using (var connn2 = SqlConnect())
+                                using (var conLog = SqlConnect())
                                 {
-                                    using (var cmdInsert = new SqlCommand(sql, connn2))
+                                    using (var cmdInsert = new SqlCommand(sql, conLog))
                                     {
                                         cmdInsert.Parameters.AddWithValue("@PLU", (string)rdrUpdateSOH["sku"]);
                                         cmdInsert.Parameters.AddWithValue("@SellingPrice", (double)rdrUpdateSOH["PRICE"]);
