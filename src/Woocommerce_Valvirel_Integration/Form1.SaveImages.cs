@@ -185,16 +185,16 @@ namespace Woocommerce_Valvirel_Integration
         }
         #endregion btnSaveImages_Click
 
-        #region About
+        #region Images
         /// <summary>
         /// Encodes the image file fileName under ValvirelWebImage in the working directory, keeping
         /// its original format.
         /// </summary>
         public string ImageToBase64(string fileName)
         {
-            string foo = Directory.GetCurrentDirectory(); //Add directory 
-            foo += WebImageFolder + fileName;
-            using (Image image = Image.FromFile(foo))
+            string path = Directory.GetCurrentDirectory(); //Add directory 
+            path += WebImageFolder + fileName;
+            using (Image image = Image.FromFile(path))
             {
                 using (MemoryStream m = new MemoryStream())
                 {
@@ -349,7 +349,7 @@ namespace Woocommerce_Valvirel_Integration
                 }
         }
 
-        #endregion About
+        #endregion Images
 
         /// <summary>
         /// Runs the same work as the Get Orders button.

@@ -32,10 +32,10 @@ using Newtonsoft.Json.Linq;
 
 
             //object to save the wooitems
-            List<WooCommerceNET.WooCommerce.v2.Product> WP = new List<WooCommerceNET.WooCommerce.v2.Product>();
+            List<WooCommerceNET.WooCommerce.v2.Product> products = new List<WooCommerceNET.WooCommerce.v2.Product>();
 
             //bool to loop whilst there are products available to save
-            bool BProductsToSave = true;
+            bool productsToSave = true;
 
             SqlConnection conn = new SqlConnection();
             SqlCommand cmd = new SqlCommand();
@@ -45,18 +45,17 @@ using Newtonsoft.Json.Linq;
             // failures reach the catch below.
             try
             {
-                while (BProductsToSave)
+                while (productsToSave)
                 {
 
-                    List<WooCommerceNET.WooCommerce.v2.Product> PR = new List<WooCommerceNET.WooCommerce.v2.Product>();
-                    PR = await wcObject.Product.GetAll(new Dictionary<string, string>() { { "page", page.ToString() }, { "per_page", 100.ToString() } });
+                    List<WooCommerceNET.WooCommerce.v2.Product> items = await wcObject.Product.GetAll(new Dictionary<string, string>() { { "page", page.ToString() }, { "per_page", "100" } });
 
                     // The whole catalogue is held in memory so each database row matches by sku
                     // without another request.
-                    WP.AddRange(PR);
+                    products.AddRange(items);
                     page++;
                     //save reference for next page of products
-                    BProductsToSave = PR.Count == 100;
+                    productsToSave = items.Count == 100;
                 }
 
                 // update the stock of all inventory items that we stock on the webserver
@@ -87,7 +86,7 @@ using Newtonsoft.Json.Linq;
 
                         // find item in local 
 
-                        WooCommerceNET.WooCommerce.v2.Product p = WP.Find(w => w.sku == (string)rdrUpdateSOH["sku"]);
+                        WooCommerceNET.WooCommerce.v2.Product p = products.Find(w => w.sku == (string)rdrUpdateSOH["sku"]);
 
 
                         // if item in local list
