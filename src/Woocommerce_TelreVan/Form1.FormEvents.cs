@@ -162,7 +162,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products with Valvirel.";
 
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 OutToLog("Connecting to API...");
                 OutToLog("URL : " + tbURL.Text + "...");

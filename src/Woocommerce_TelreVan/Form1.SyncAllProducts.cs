@@ -21,7 +21,7 @@ namespace Woocommerce_Valvirel_Integration
 		/// </summary>
 		private async void SyncAllProducts()
 		{
-			MyRestAPI myRestAPI = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
+			MyRestAPI myRestAPI = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
 			WCObject wooCommerce = new WCObject(myRestAPI);
 			pictureBox2.ImageLocation = "";
 			int pageno = 1;

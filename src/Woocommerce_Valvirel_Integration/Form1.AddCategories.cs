@@ -300,7 +300,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Text = "Sync Orders";
 
                 OutToLog("Connecting to Woocomerce REST API...");
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 OutToLog("URL : " + tbURL.Text + "...");
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
 
@@ -340,7 +340,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Text = "Sync Orders";
 
                 OutToLog("Connecting to Woocomerce REST API...");
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 OutToLog("URL : " + tbURL.Text + "...");
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
 

@@ -37,7 +37,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products prices only with Valvirel.";
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 OutToLog("Connecting to Woocommerce REST API...");
                 OutToLog("URL : " + tbURL.Text + "...");
@@ -72,7 +72,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products prices only with Valvirel.";
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 OutToLog("Connecting to Woocommerce REST API...");
                 OutToLog("URL : " + tbURL.Text + "...");
@@ -104,7 +104,7 @@ namespace Woocommerce_Valvirel_Integration
         private async Task GetOrders(string URL, string CK, string CS)
         {
             try {
-                MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
+                MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
                 WCObject wc = new WCObject(rest);
                 int pageNumber = 1;
                 string page = pageNumber.ToString();
@@ -318,7 +318,7 @@ namespace Woocommerce_Valvirel_Integration
         private async Task getShippingItems(string URL, string CK, string CS, int? id)
         {
             try {
-                MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
+                MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
                 WCObject wc = new WCObject(rest);
                 int pageNumber = 1;
                 bool endWhile = false;
@@ -384,7 +384,7 @@ namespace Woocommerce_Valvirel_Integration
         private async Task getOrderLineItems(string URL, string CK, string CS, int? parentId)
         {
             try {
-                MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
+                MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
                 WCObject wc = new WCObject(rest);
                 int pageNumber = 1;
                 bool endWhile = false;
@@ -460,7 +460,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products with Valvirel.";
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 dtDateLastSync.Enabled = false;
                 cbSyncAll.Enabled = false;
@@ -497,7 +497,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products with Valvirel.";
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 OutToLog("Connecting to Woocommerce REST API...");
                 OutToLog("URL : " + tbURL.Text + "...");

@@ -19,7 +19,7 @@ namespace Woocommerce_Valvirel_Integration
         private async Task UpdateProductCategories(string URL, string CK, string CS)
         {
 
-            MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader, null, null, null);
+            MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
             WooCommerceNET.WooCommerce.v2.WCObject wc = new WCObject(rest);
 
             SqlConnection SqlConn = SqlConnect();
@@ -54,7 +54,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products stock on hand only with Valvirel.";
-                label5.Text = ("Progress: Connecting to Woocomerce REST API...").ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 OutToLog("Connecting to Woocommerce REST API...");
                 OutToLog("URL : " + tbURL.Text + "...");
@@ -103,7 +103,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Existing Woocommerce products";
                 label4.Text = "Sync all existing Woocommerce products stock on hand only with Valvirel.";
-                label5.Text = ("Progress: Connecting to Woocomerce REST API...").ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 OutToLog("Connecting to Woocommerce REST API...");
                 OutToLog("URL : " + tbURL.Text + "...");

@@ -261,7 +261,7 @@ namespace Woocommerce_Valvirel_Integration
                     {
                         // Variations take the same price rules as products; they carry no GMT
                         // modification date.
-                        Variation var = new Variation
+                        Variation variation = new Variation
                         {
                             price = Convert.ToDecimal(rdrUpdatePrices["PRICE"]),
                             regular_price = Convert.ToDecimal(rdrUpdatePrices["PRICE"]),
@@ -269,23 +269,23 @@ namespace Woocommerce_Valvirel_Integration
 
                         if (Convert.ToInt32(rdrUpdatePrices["PROMOTION"]) == 1) // On Promo
                         {
-                            var.on_sale = true;
-                            var.sale_price = Convert.ToDecimal(rdrUpdatePrices["PROMOPRICE"]);
+                            variation.on_sale = true;
+                            variation.sale_price = Convert.ToDecimal(rdrUpdatePrices["PROMOPRICE"]);
                         }
                         else
                         {
-                            var.on_sale = false;
-                            var.sale_price = Convert.ToDecimal(rdrUpdatePrices["PROMOPRICE"]);
+                            variation.on_sale = false;
+                            variation.sale_price = Convert.ToDecimal(rdrUpdatePrices["PROMOPRICE"]);
                         }
 
-                        var.date_modified = DateTime.Now;
+                        variation.date_modified = DateTime.Now;
 
                         try
                         {
                             
                             // The id column is cast to string and then parsed, while ParentID is
                             // cast straight to int, so the two columns must keep those types.
-                            var updatevariation = await wc.Product.Variations.Update(Convert.ToInt32((string)rdrUpdatePrices["id"]), var, (int)rdrUpdatePrices["ParentID"]);
+                            await wc.Product.Variations.Update(Convert.ToInt32((string)rdrUpdatePrices["id"]), variation, (int)rdrUpdatePrices["ParentID"]);
 
                             label5.Text = "Progress: Updating item variants for " + (int)rdrUpdatePrices["ParentID"] + " " + (string)rdrUpdatePrices["ONLINE_NAME"];
                             OutToLog("Updating item variants for " + (int)rdrUpdatePrices["ParentID"] + " " + (string)rdrUpdatePrices["ONLINE_NAME"]);

@@ -20,7 +20,7 @@ namespace Woocommerce_Valvirel_Integration
         /// </summary>
         private async Task UpdateProductsSOH(string URL, string CK, string CS)
         {
-            MyRestAPI rest = new MyRestAPI(URL, CK, CS ,this.AuthorizedHeader, null, null, null);
+            MyRestAPI rest = new MyRestAPI(URL, CK, CS, AuthorizedHeader);
             WCObject wc = new WCObject(rest);
 
             int page = 1;

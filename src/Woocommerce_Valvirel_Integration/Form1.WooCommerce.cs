@@ -125,20 +125,20 @@ namespace Woocommerce_Valvirel_Integration
             var wc = new WCObject(rest);
             int pageNumber = 1;
            
-            Dictionary<string, string> varies = new Dictionary<string, string> { { "per_page", "100" }, { "page", pageNumber.ToString() } };
+            Dictionary<string, string> parameters = new Dictionary<string, string> { { "per_page", "100" }, { "page", pageNumber.ToString() } };
             List<Variation> variations = new List<Variation>();
             bool endWhile = false;
 
             while (endWhile == false)
             {
-                List<Variation> variants = await wc.Product.Variations.GetAll(parentId, varies);
+                List<Variation> variants = await wc.Product.Variations.GetAll(parentId, parameters);
                
                 if (variants.Count > 0)
                 {
                     
                     variations.AddRange(variants);
                     pageNumber++;
-                    varies["page"] = pageNumber.ToString();
+                    parameters["page"] = pageNumber.ToString();
 
                     label5.Text = "Progress: Retrieving product variants...";
                     OutToLog("Retrieving product variants...");
@@ -230,7 +230,7 @@ namespace Woocommerce_Valvirel_Integration
                 groupBox4.Visible = true;
                 groupBox4.Text = "Sync Products";
                 label4.Text = "Sync all products to there categories and attributes.";
-                label5.Text = "Progress: Connecting to Woocomerce REST API...".ToString();
+                label5.Text = "Progress: Connecting to Woocomerce REST API...";
 
                 label5.Text = "Progress: Using URL : " + tbURL.Text + "...";
                 cbSyncAll.Enabled = false;
