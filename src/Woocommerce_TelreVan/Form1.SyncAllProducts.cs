@@ -213,16 +213,7 @@ namespace Woocommerce_Valvirel_Integration
 													// so catno is joined into the SQL text; it is an
 													// integer counter, which keeps the text under
 													// control.
-													sql = string.Concat(new string[]
-													{
-														"Select PLU , DESCRIPTION , CATEGORY_",
-														catno.ToString(),
-														" as Category\r\n                                                        from STOCK_MASTER\r\n                                                        where (ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> ''))\r\n                                                        and CATEGORY_",
-														catno.ToString(),
-														" is not null\r\n                                                        and isnull(CATEGORY_",
-														catno.ToString(),
-														",'') <> ''\r\n                                                        and isnull(ONLINE_STORE,0)  =1\r\n                                                        and PARENT_PLU = @SKU"
-													});
+													sql = "Select PLU , DESCRIPTION , CATEGORY_" + catno.ToString() + " as Category\r\n                                                        from STOCK_MASTER\r\n                                                        where (ITEM_TYPE = 13 or (ITEM_TYPE = 1 and isnull(PARENT_PLU,'')<> ''))\r\n                                                        and CATEGORY_" + catno.ToString() + " is not null\r\n                                                        and isnull(CATEGORY_" + catno.ToString() + ",'') <> ''\r\n                                                        and isnull(ONLINE_STORE,0)  =1\r\n                                                        and PARENT_PLU = @SKU";
 													List<string> options = new List<string>();
 													using (SqlCommand cmdopt = new SqlCommand(sql, con3))
 													{
@@ -315,8 +306,7 @@ namespace Woocommerce_Valvirel_Integration
 									{
 										List<ProductImage> images = new List<ProductImage>();
                                         string urlStr = ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
-                                        bool flag11 = Directory.Exists(currentFolder + WebImageFolder);
-                                        if (!flag11)
+                                        if (!Directory.Exists(currentFolder + WebImageFolder))
                                         {
                                             Directory.CreateDirectory(currentFolder + WebImageFolder);
                                         }
@@ -350,7 +340,7 @@ namespace Woocommerce_Valvirel_Integration
 													int? imgid;
 													// If any existing image has id 0, no images are
 													// attached at all.
-													if (impimage.Exists((ProductImage i) => i.id == 0) == true)
+													if (impimage.Exists((ProductImage i) => i.id == 0))
 													{
 														imgid = new int?(0);
 													}
@@ -420,9 +410,8 @@ namespace Woocommerce_Valvirel_Integration
 										};
 									}
 								}
-								catch (Exception ex)
+								catch (Exception exc)
 								{
-									Exception exc = ex;
 									int? uncat = catlist.Find((ProductCategory c) => c.name == "Uncategorised")?.id;
 									if (uncat != null)
 									prod.categories = new List<ProductCategoryLine>
@@ -434,46 +423,25 @@ namespace Woocommerce_Valvirel_Integration
 									};
 									// prod.id is still unset at this point, so the message shows
 									// no item id.
-									label5.Text = string.Concat(new object[]
-									{
-										"Progress: Cannot find ",
-										(string)rdrproducts["product_type"],
-										" for item ",
-										prod.id,
-										" so we adding it to the Uncategorised category..."
-									});
+									label5.Text = "Progress: Cannot find " + (string)rdrproducts["product_type"] + " for item " + prod.id + " so we adding it to the Uncategorised category...";
 									OutToLog(exc.Message.ToString());
 								}
 								Product listed = list.Find((Product p) => p.sku == (string)rdrproducts["sku"]);
 								// The store id of a matching SKU decides between updating the
 								// product and adding a new one.
 								int pid = listed != null ? listed.id.Value : 0;
-								if (list.Exists((Product p) => p.sku == (string)rdrproducts["sku"]) == true)
+								if (list.Exists((Product p) => p.sku == (string)rdrproducts["sku"]))
 								{
 									try
 									{
 										// A failed update is only logged, and the log row below is
 										// still written for it.
-										Product product = await wooCommerce.Product.Update(pid, prod, null);
-										prod = product;
-										label5.Text = string.Concat(new object[]
-										{
-											"Progress: Updating item ",
-											prod.id,
-											" ",
-											prod.name
-										});
-										OutToLog(string.Concat(new object[]
-										{
-											"Updating item ",
-											prod.id,
-											" ",
-											prod.name
-										}));
+										prod = await wooCommerce.Product.Update(pid, prod);
+										label5.Text = "Progress: Updating item " + prod.id + " " + prod.name;
+										OutToLog("Updating item " + prod.id + " " + prod.name);
 									}
-									catch (Exception ex)
+									catch (Exception exc)
 									{
-										Exception exc = ex;
 										OutToLog("There was an exception : " + exc.Message.ToString());
 									}
 									// Each row opens its own connection for the insert because
@@ -491,26 +459,18 @@ namespace Woocommerce_Valvirel_Integration
 											cmd4.ExecuteNonQuery();
 										}
 									}
-									OutToLog(string.Concat(new object[]
-									{
-										prod.sku,
-										" ",
-										prod.name,
-										" item code already exists..."
-									}));
+									OutToLog(prod.sku + " " + prod.name + " item code already exists...");
 								}
 								else
 								{
 									try
 									{
-										Product product = await wooCommerce.Product.Add(prod, null);
-										prod = product;
+										prod = await wooCommerce.Product.Add(prod);
 										label5.Text = "Progress: Adding new item " + prod.id.ToString() + " " + prod.name;
 										OutToLog("Adding new item " + prod.id.ToString());
 									}
-									catch (Exception ex)
+									catch (Exception exc)
 									{
-										Exception exc = ex;
 										// The exception message is logged as it is, JSON or not.
 										OutToLog("There was an exception : " + exc.Message.ToString());
 									}
@@ -566,8 +526,7 @@ namespace Woocommerce_Valvirel_Integration
 									using (SqlDataReader rdrimgs = cmdimg2.ExecuteReader())
 									{
 										string urlStr = ConfigurationManager.AppSettings["ImageUploadUrl"].ToString();
-										bool flag12 = Directory.Exists(currentFolder + WebImageFolder);
-										if (!flag12)
+										if (!Directory.Exists(currentFolder + WebImageFolder))
 										{
 											Directory.CreateDirectory(currentFolder + WebImageFolder);
 										}
@@ -583,17 +542,15 @@ namespace Woocommerce_Valvirel_Integration
 												Base64ToImage().Save(currentFolder + Convert.ToString("\\ValvirelWebImage\\") + (string)rdrimgs["FileName"] + (string)rdrimgs["EXT"]);
 												UploadImageToFtp(Directory.GetCurrentDirectory() + Convert.ToString(@"\ValvirelWebImage\") + (string)rdrimgs["FileName"] + (string)rdrimgs["EXT"]);
 											}
-											catch (Exception ex2)
+											catch (Exception ex)
 											{
-												Exception ex = ex2;
-												string messg = ex.Message;
-												OutToLog(messg.ToString());
+												OutToLog(ex.Message);
 											}
 											List<Variation> lstVariations = new List<Variation>();
 											// The parent's variations are fetched once for every
 											// picture; if no variation has this SKU, the image goes
 											// without an id.
-											lstVariations = await wooCommerce.Product.Variations.GetAll(rdrproducts["ParentID"], null);
+											lstVariations = await wooCommerce.Product.Variations.GetAll(rdrproducts["ParentID"]);
 											Variation prodVariation = lstVariations.Find((Variation v) => v.sku == prod.sku);
 											int? id = prodVariation?.image.id;
 											prod.image = new VariationImage
@@ -625,32 +582,13 @@ namespace Woocommerce_Valvirel_Integration
 									// The variation is updated by id under ParentID and is never
 									// added, so a variation that is not already in the store fails
 									// and is only logged.
-									await wooCommerce.Product.Variations.Update(Convert.ToInt32((string)rdrproducts["id"]), prod, (int)rdrproducts["ParentID"], null);
-									label5.Text = string.Concat(new object[]
-									{
-										"Progress: Updating item variant for ",
-										(int)rdrproducts["ParentID"],
-										" ",
-										(string)rdrproducts["ONLINE_NAME"]
-									});
-									OutToLog(string.Concat(new object[]
-									{
-										"Updating item variant for ",
-										(int)rdrproducts["ParentID"],
-										" ",
-										(string)rdrproducts["ONLINE_NAME"]
-									}));
+									await wooCommerce.Product.Variations.Update(Convert.ToInt32((string)rdrproducts["id"]), prod, (int)rdrproducts["ParentID"]);
+									label5.Text = "Progress: Updating item variant for " + (int)rdrproducts["ParentID"] + " " + (string)rdrproducts["ONLINE_NAME"];
+									OutToLog("Updating item variant for " + (int)rdrproducts["ParentID"] + " " + (string)rdrproducts["ONLINE_NAME"]);
 								}
-								catch (Exception ex)
+								catch (Exception exc)
 								{
-									Exception exc = ex;
-									OutToLog(string.Concat(new string[]
-									{
-										"There was an exception on id ",
-										(string)rdrproducts["id"], ": {",
-										exc.Message.ToString(),
-										"}"
-									}));
+									OutToLog("There was an exception on id " + (string)rdrproducts["id"] + ": {" + exc.Message.ToString() + "}");
 								}
 								sql = "Insert into WOO_COMMERCE_LOG(PLU, DateTime, SellingPrice, PromoPrice, OnPromo, SOH) values(@PLU, getdate(), @SellingPrice, @PromoPrice, @OnPromo, @SOH)";
 								using (SqlConnection con5 = Form1.SqlConnect())
