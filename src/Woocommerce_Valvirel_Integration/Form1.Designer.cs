@@ -81,7 +81,7 @@ namespace Woocommerce_Valvirel_Integration
             this.CommentsLog.Size = new System.Drawing.Size(653, 300);
             this.CommentsLog.ReadOnly = true;
             //
-            // job buttons
+            // action buttons
             //
             this.button1.Location = new System.Drawing.Point(680, 100);
             this.button1.Size = new System.Drawing.Size(190, 28);

@@ -282,9 +282,9 @@ namespace Woocommerce_Valvirel_Integration
 
                                 // The weight is only sent when it is not zero, so 0.4 is sent as
                                 // 0.4.
-                                if (Convert.ToDecimal((decimal)rdrproducts["Weight"]) != 0)
+                                if ((decimal)rdrproducts["Weight"] != 0)
                                 {
-                                    prod.weight = Convert.ToDecimal((decimal)rdrproducts["Weight"]);
+                                    prod.weight = (decimal)rdrproducts["Weight"];
                                 }
 
 
@@ -563,7 +563,7 @@ namespace Woocommerce_Valvirel_Integration
                                     regular_price = Convert.ToDecimal((double)rdrproducts["PRICE"])
                                 };
 
-                                if (Convert.ToInt32((int)rdrproducts["PROMOTION"]) == 1)
+                                if ((int)rdrproducts["PROMOTION"] == 1)
                                 {
                                     prod.on_sale = true;
                                     prod.sale_price = Convert.ToDecimal((double)rdrproducts["PROMOPRICE"]);
@@ -586,9 +586,9 @@ namespace Woocommerce_Valvirel_Integration
                                     prod.in_stock = false;
                                 }
 
-                                if (Convert.ToDecimal((decimal)rdrproducts["Weight"]) != 0)
+                                if ((decimal)rdrproducts["Weight"] != 0)
                                 {
-                                    prod.weight = Convert.ToDecimal((decimal)rdrproducts["Weight"]);
+                                    prod.weight = (decimal)rdrproducts["Weight"];
                                 }
 
 
@@ -596,7 +596,7 @@ namespace Woocommerce_Valvirel_Integration
                                 // Variation dimensions are formatted to three decimals with group
                                 // separators, for example 1234.5 becomes "1,234.500". The product
                                 // branch instead passes the raw value.
-                                VariationDimension prodim = new VariationDimension { length = string.Format("{0:#,0.000}", rdrproducts["Length"]).ToString(), height = string.Format("{0:#,0.000}", rdrproducts["Height"]).ToString(), width = string.Format("{0:#,0.000}", rdrproducts["Width"]).ToString() };
+                                VariationDimension prodim = new VariationDimension { length = string.Format("{0:#,0.000}", rdrproducts["Length"]), height = string.Format("{0:#,0.000}", rdrproducts["Height"]), width = string.Format("{0:#,0.000}", rdrproducts["Width"]) };
 
                                 prod.dimensions = prodim;
 
