@@ -280,7 +280,7 @@ namespace Woocommerce_Valvirel_Integration
                             {
                                 // Errors from the shop update are logged, and the next invoice
                                 // row is processed.
-                                await wc.Order.Update(orderid.Value, ord, null);
+                                await wc.Order.Update(orderid.Value, ord);
                                 OutToLog("Updating Order id " + orderid.ToString() + "...");
                                 if (ord.status == "completed")
                                 {
@@ -340,7 +340,7 @@ namespace Woocommerce_Valvirel_Integration
                         }
                     });
                     List<OrderShippingLine> shippingitems = new List<OrderShippingLine>();
-                    Order shiplines = await wc.Order.Get(id.Value, null);
+                    Order shiplines = await wc.Order.Get(id.Value);
                     if (getShippingItems.Count > 0) {
                         shippingitems.AddRange(shiplines.shipping_lines);
                         pageNumber++;
@@ -406,7 +406,7 @@ namespace Woocommerce_Valvirel_Integration
                         }
                     });
                     List<OrderLineItem> lineitems = new List<OrderLineItem>();
-                    Order lines = await wc.Order.Get(parentId.Value, null);
+                    Order lines = await wc.Order.Get(parentId.Value);
                     if (getLineItems.Count > 0) {
                         lineitems.AddRange((from c in lines.line_items select c).ToList());
                         pageNumber++;
